@@ -1745,10 +1745,10 @@ namespace WPS_DLL
             {
                 foreach (var line in lines)
                 {
-                    // Each line is passed as UTF-16 bytes with no length; the pointer is valid
-                    // only during the callback, since the buffer is pinned only inside the fixed
-                    // block.
-                    byte[] buf = Encoding.Unicode.GetBytes(line);
+                    // Each line is passed as UTF-16 bytes ending in a UTF-16 NUL; the pointer is
+                    // valid only during the callback, since the buffer is pinned only inside the
+                    // fixed block.
+                    byte[] buf = Encoding.Unicode.GetBytes(line + "\0");
                     fixed (byte* p = buf)
                     {
                         pWriteLog((int)logLevel, (IntPtr)p);
@@ -1972,7 +1972,7 @@ namespace WPS_DLL
                         VirtualHead head = null;
                         foreach (var vHead in headBlock.virtualHeads)
                         {
-                            if (minPos < vHead.startNozzle)
+                            if (minPos > vHead.startNozzle)
                             {
                                 minPos = vHead.startNozzle;
                                 head = vHead;
