@@ -668,7 +668,7 @@ namespace WPS_DLL
             {
                 // Copies zeros rather than swapping buffers, so each head's buffers stay its own.
                 for (int j = 0; j < vh.numNozzle; j++)
-					zeroData.Memory.CopyTo(vh.bandData[j].Memory);
+					zeroData.Memory.Slice(0, (int)vh.bandByteWidth).CopyTo(vh.bandData[j].Memory);
             }
               
         }
