@@ -2010,7 +2010,7 @@ namespace WPS_DLL
 
             // A conversion needs a pass condition from a successful job settings call; without one
             // the state returns to READY.
-            if (passRearrangementCondition == null)
+            if (passRearrangementCondition == null || physicalHead == null)
             {
                 // NO SELECTED PASS CONDIOTION RECIEVED
                 stateTrans = WpsStatusCode.WPS_STATUS_READY;
