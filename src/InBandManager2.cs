@@ -27,7 +27,10 @@ namespace WPS_DLL
 
         /// <summary>Bytes of one row of one CR pass, a whole number of 8-byte words.</summary>
         public int onePassSize { get; private set; }
-        /// <summary>The number of the job's last line (lines count from 0).</summary>
+        /// <summary>
+        /// The top of the lines read: the job height, one past the number of its last line (lines
+        /// count from 0). The conversion runs passes while the head's start line is below it.
+        /// </summary>
         public int currentBandTop { get; private set; }
 
         /// <summary>
@@ -57,7 +60,7 @@ namespace WPS_DLL
             onePassSize = (int)(((long)job.BandByteWidth + passCr - 1) / passCr + 7) / 8 * 8;
 
             ReadRaster(input);
-            currentBandTop = lines.Count - 1;
+            currentBandTop = lines.Count;
         }
 
         private void ReadRaster(BinaryReader input)

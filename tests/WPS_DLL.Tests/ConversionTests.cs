@@ -102,6 +102,8 @@ namespace WPS_DLL.Tests
             var dots = Dots(Convert("--planeSelection=1,3"));
             var job = Host.JobDots(Host.SampleJob());
             Assert.Equal(new[] { job[0], 0, job[2], 0 }, dots);
+            // Layer 1 holds the heads of planes 1 and 2; the others belong to no layer.
+            Assert.Equal(new[] { 0, 0, job[2], job[3] }, Dots(Convert("--layerSelection=2")));
         }
 
         [Fact]
@@ -111,6 +113,7 @@ namespace WPS_DLL.Tests
             var edge = Convert("--edgeProcess=1,0");
             Assert.True(edge.Passes[0].Feed < plain.Passes[0].Feed);
             Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(edge));
+            Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(Convert("--edgeProcess=1,1")));
         }
 
         [Fact]

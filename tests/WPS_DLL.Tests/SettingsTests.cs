@@ -20,7 +20,7 @@ namespace WPS_DLL.Tests
             string folder = Host.ZipFolder();
             string pm = Host.JobSettings(folder, Host.SampleJob("2"));
             Assert.StartsWith("\x07PtMngCom*ID1;*HC2;*TP", pm);
-            Assert.EndsWith("*IP1,2;*FNsample,user;*FC2;*SD1024,40;*FF0", pm);
+            Assert.EndsWith("*IP1,2;*FNsample,user;*FC2;*SD1024,34;*FF0", pm);
             Assert.DoesNotContain("*PQ", pm);
 
             pm = Host.JobSettings(folder, Host.SampleJob("1"));
@@ -58,6 +58,8 @@ namespace WPS_DLL.Tests
         public void JobSettingsExeReadTheWpsFileAndLooseEffects()
         {
             byte[] job = Host.SampleJob("2");
+            // Without a .WPS file the ZIP is read.
+            Assert.Contains("*HC2;", Host.JobSettings(Host.ZipFolder(), job, exe: true));
             Assert.Contains("*HC2;", Host.JobSettings(Host.Settings, job, exe: true));
             int result;
             var output = new PassStream(Host.Convert(job, out result));
