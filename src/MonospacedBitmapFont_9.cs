@@ -11,7 +11,7 @@ namespace WPS_DLL
         private const int GlyphWidth = 5;
         private const int CellWidth = 6;
         private const int CellHeight = 10;
-        public const int GlyphHeight = 9;
+        internal const int GlyphHeight = 9;
 
         /// <summary>Rows from the top, bit 4 the leftmost pixel.</summary>
         private static readonly byte[,] digits = new byte[10, GlyphHeight]
