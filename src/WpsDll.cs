@@ -1745,9 +1745,9 @@ namespace WPS_DLL
             {
                 foreach (var line in lines)
                 {
-                    // Each line is passed as UTF-16 bytes ending in a UTF-16 NUL; the pointer is
-                    // valid only during the callback, since the buffer is pinned only inside the
-                    // fixed block.
+                    // Each line is passed as UTF-16 bytes ending in a NUL; the pointer is valid
+                    // only during the callback, since the buffer is pinned only inside the fixed
+                    // block.
                     byte[] buf = Encoding.Unicode.GetBytes(line + "\0");
                     fixed (byte* p = buf)
                     {
