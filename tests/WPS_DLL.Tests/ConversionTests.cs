@@ -16,7 +16,8 @@ namespace WPS_DLL.Tests
             int result;
             byte[] output = Host.Convert(job, out result);
             Assert.Equal(expected, result);
-            return output == null ? null : new PassStream(output);
+            // A terminate drops what is still queued, so a broken stream may hold anything up to the header.
+            return output == null || expected == -9 ? null : new PassStream(output);
         }
 
         private static int[] Dots(PassStream output)
