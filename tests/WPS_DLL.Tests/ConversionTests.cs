@@ -20,17 +20,12 @@ namespace WPS_DLL.Tests
             return output == null || expected == -9 ? null : new PassStream(output);
         }
 
-        private static int[] Dots(PassStream output)
-        {
-            return Enumerable.Range(0, 4).Select(output.Dots).ToArray();
-        }
-
         [Fact]
         public void ConversionPrintsEveryDotOnce()
         {
             var output = Convert();
             Assert.True(output.Ended);
-            Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(output));
+            Assert.Equal(Host.JobDots(Host.SampleJob()), output.Dots());
             Assert.All(output.Passes, pass => Assert.Equal(4, pass.Planes.Count));
             Assert.All(output.Passes, pass => Assert.All(pass.Planes, plane => Assert.Equal(8, plane.Count)));
             Assert.Equal(new[] { 0, 1, 0, 1 }, output.Passes.Take(4).Select(p => p.Cr));
@@ -40,14 +35,14 @@ namespace WPS_DLL.Tests
         public void EffectMasksShareTheLinesOfOverlapNozzles()
         {
             var output = Convert(pq: "2");
-            Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(output));
+            Assert.Equal(Host.JobDots(Host.SampleJob()), output.Dots());
         }
 
         [Fact]
         public void NgNozzleHandsItsDotsToTheOverlapNozzle()
         {
             var output = Convert("--ngNozzle=1-2", "2");
-            Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(output));
+            Assert.Equal(Host.JobDots(Host.SampleJob()), output.Dots());
             Assert.All(output.Passes, pass => Assert.All(pass.Planes[0][1], b => Assert.Equal(0, b)));
             Assert.Contains(output.Passes, pass => pass.Planes[1][1].Any(b => b != 0));
         }
@@ -100,11 +95,11 @@ namespace WPS_DLL.Tests
         [Fact]
         public void PlaneSelectionLeavesOtherPlanesEmpty()
         {
-            var dots = Dots(Convert("--planeSelection=1,3"));
+            var dots = Convert("--planeSelection=1,3").Dots();
             var job = Host.JobDots(Host.SampleJob());
             Assert.Equal(new[] { job[0], 0, job[2], 0 }, dots);
             // Layer 1 holds the heads of planes 1 and 2; the others belong to no layer.
-            Assert.Equal(new[] { 0, 0, job[2], job[3] }, Dots(Convert("--layerSelection=2")));
+            Assert.Equal(new[] { 0, 0, job[2], job[3] }, Convert("--layerSelection=2").Dots());
         }
 
         [Fact]
@@ -113,8 +108,8 @@ namespace WPS_DLL.Tests
             var plain = Convert();
             var edge = Convert("--edgeProcess=1,0");
             Assert.True(edge.Passes[0].Feed < plain.Passes[0].Feed);
-            Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(edge));
-            Assert.Equal(Host.JobDots(Host.SampleJob()), Dots(Convert("--edgeProcess=1,1")));
+            Assert.Equal(Host.JobDots(Host.SampleJob()), edge.Dots());
+            Assert.Equal(Host.JobDots(Host.SampleJob()), Convert("--edgeProcess=1,1").Dots());
         }
 
         [Fact]

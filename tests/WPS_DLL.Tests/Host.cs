@@ -228,9 +228,11 @@ namespace WPS_DLL.Tests
             FinalFeed = feed;
         }
 
-        public int Dots(int plane)
+        /// <summary>Dots per plane, as Host.JobDots counts them.</summary>
+        public int[] Dots()
         {
-            return Passes.Where(p => p.Planes.Count > plane).Sum(p => p.Planes[plane].Sum(row => Host.Bits(row, 0, row.Length)));
+            return Enumerable.Range(0, 4).Select(plane => Passes.Where(p => p.Planes.Count > plane)
+                .Sum(p => p.Planes[plane].Sum(row => Host.Bits(row, 0, row.Length)))).ToArray();
         }
     }
 }

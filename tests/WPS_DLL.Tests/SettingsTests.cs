@@ -49,7 +49,7 @@ namespace WPS_DLL.Tests
             int result;
             var output = new PassStream(Host.Convert(job, out result));
             Assert.True(result == 0, string.Join("\n", Host.Log));
-            Assert.Equal(Host.JobDots(job), Enumerable.Range(0, 4).Select(output.Dots).ToArray());
+            Assert.Equal(Host.JobDots(job), output.Dots());
 
             Assert.Null(Host.JobSettings(Host.ZipFolder("SAMPLE.WPS", "SAMPLE_DIV.xml"), job));
         }
@@ -65,7 +65,7 @@ namespace WPS_DLL.Tests
             var output = new PassStream(Host.Convert(job, out result));
             Assert.Equal(0, result);
             // Without the HALF mask the overlap nozzles would print every dot twice.
-            Assert.Equal(Host.JobDots(job), Enumerable.Range(0, 4).Select(output.Dots).ToArray());
+            Assert.Equal(Host.JobDots(job), output.Dots());
         }
 
         [Fact]
