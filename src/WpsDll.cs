@@ -330,7 +330,7 @@ namespace WPS_DLL
 
             cmdString = "\x1b*rC";
             outWriter.AddData(Encoding.ASCII.GetBytes(cmdString));
-            cmdString = "\x1BE";
+            cmdString = "\x1B" + "E";
             outWriter.AddData(Encoding.ASCII.GetBytes(cmdString));
             outWriter.EndOfProduce();
 
@@ -1482,7 +1482,7 @@ namespace WPS_DLL
 
             cmdString = "\x1b*rC";
             PipeWriter(outWriter, Encoding.ASCII.GetBytes(cmdString));
-            cmdString = "\x1BE";
+            cmdString = "\x1B" + "E";
             PipeWriter(outWriter, Encoding.ASCII.GetBytes(cmdString));
             // Flushes so the final commands reach the pipe before the caller closes it.
             outWriter.Flush();

@@ -199,6 +199,7 @@ namespace WPS_DLL.Tests
         public string Pm;
         public List<Pass> Passes = new List<Pass>();
         public int FinalFeed;
+        /// <summary>The stream ends in exactly the raster end command and the reset.</summary>
         public bool Ended;
 
         public PassStream(byte[] data)
@@ -222,10 +223,9 @@ namespace WPS_DLL.Tests
                     pass.Planes.Add(new List<byte[]>());
                 else if (c.Item1 == 'b' && c.Item3 == 'V')
                     pass.Planes.Last().Add(data.Skip(c.Item4).Take(int.Parse(c.Item2)).ToArray());
-                else if (c.Item1 == 'r' && c.Item3 == 'C')
-                    Ended = true;
             }
             FinalFeed = feed;
+            Ended = data.Skip(data.Length - 6).SequenceEqual(Encoding.ASCII.GetBytes("\x1b*rC\x1b" + "E"));
         }
 
         /// <summary>Dots per plane, as Host.JobDots counts them.</summary>
