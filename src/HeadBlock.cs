@@ -200,8 +200,8 @@ namespace WPS_DLL
             passPf = passCond.passPf;
             bitPerPixel = job.bitPerPix.GetValueOrDefault();
 
-            // If the script effects fail to load, the constructor returns early, leaving
-            // virtualHeads null and the block unusable.
+            // If the script or a head's effects fail to load, the constructor returns early,
+            // leaving virtualHeads null and the block unusable.
             if (!AddEffectData(job, passCond.defaultEffectDataTable,baseFolder,printerName))
                 return;
            
@@ -243,8 +243,11 @@ namespace WPS_DLL
                 maxStep = Math.Max(maxStep, virtualHeads[i].nozzleStep);
 
                 // head毎のeffect bufferはここでadd
-                if (virtualHeads[i].effectDataTable.Count > 0)
-                    AddEffectData(job, virtualHeads[i].effectDataTable, baseFolder, printerName);
+                if (virtualHeads[i].effectDataTable.Count > 0 && !AddEffectData(job, virtualHeads[i].effectDataTable, baseFolder, printerName))
+                {
+                    virtualHeads = null;
+                    return;
+                }
 
 				if (topNozzle > virtualHeads[i].Location)
                     topNozzle = virtualHeads[i].Location;
@@ -273,7 +276,7 @@ namespace WPS_DLL
                     layerOffset.Add(new Point(0, 0));
                 }
            
-            // A single zero buffer is shared and used as the band for every disabled head in
+            // A single zero buffer is shared and copied into the bands of every disabled head in
             // CalcPassData.
             zeroData=pool.Rent((int)virtualHeads[0].bandByteWidth);
             zeroData.Memory.Span.Fill((byte)0);
@@ -354,9 +357,9 @@ namespace WPS_DLL
                 foreach (int n in passCond.layerVhTable[layer - 1])
                 {
                     virtualHeads[n - 1].refOffset = layerOffset[layer - 1];
-                    // Overwrites the entry by head number, and RenewInplanePassTable then rebuilds
-                    // the whole list.
-                    inPlaneShift[n - 1] =
+                    // Overwrites the head's entry, and RenewInplanePassTable then rebuilds the
+                    // whole list.
+                    inPlaneShift[virtualHeads[n - 1].inPlanePassIndex] =
                         new KeyValuePair<int, int>(virtualHeads[n - 1].inChannel, layerOffset[layer - 1].X );
                     // Raises the extra top or bottom margin so that a vertically shifted layer
                     // still reads lines inside the prepared range.
@@ -653,7 +656,7 @@ namespace WPS_DLL
                 else
                 {    
                     for (int j = 0; j < virtualHeads[i].numNozzle; j++)
-                        virtualHeads[i].bandData[j] = zeroData;
+                        zeroData.Memory.Slice(0, (int)virtualHeads[i].bandByteWidth).CopyTo(virtualHeads[i].bandData[j].Memory);
 
 
                 }

@@ -71,6 +71,8 @@ namespace WPS_DLL
             passPf = passPF;
 
             this.zeroData = pool.Rent((int)bandByteSize);
+            // A rented buffer may hold a previous user's bytes.
+            this.zeroData.Memory.Span.Fill(0);
             for (int iCh = 0; iCh < numberOfChannel; iCh++)
             {
                 this.nozzleData.Add(new List<IMemoryOwner<byte>>());
@@ -219,13 +221,13 @@ namespace WPS_DLL
                     // planes stay blank for the repeated band.
                     if (vh != null && vh.outChannel != 0 && planeSelection.Contains(vh.inChannel))
                     {
-                        // A head that fails the pitch or grid check stops the whole loop here,
-                        // leaving later heads unplaced.
+                        // A head that fails the pitch or grid check is skipped, as in
+                        // ArrangeVirtualHead.
                         if (vh.nozzleStep < nozzleStep[vh.outChannel-1])
-                            break;
+                            continue;
                         int topDiff = vh.Location - location[vh.outChannel - 1];
                         if (topDiff % nozzleStep[vh.outChannel-1] != 0)
-                            break;
+                            continue;
 
                         int loc = vh.Location + dif - location[vh.outChannel - 1];
                         // 行上げと、ノズルの垂れ下がりを反映させる

@@ -19,9 +19,10 @@ namespace WPS_DLL
         #region Public Properties
 
         /// <summary>
-        /// Check the consumer is running.
+        /// Check the consumer is running. Throws the exception of a failed write, so the caller
+        /// learns that the output is incomplete.
         /// </summary>
-        public bool IsConsumerRunning { get { return _consumer.IsRunning; } }
+        public bool IsConsumerRunning { get { if (_consumer.WriteError != null) throw _consumer.WriteError; return _consumer.IsRunning; } }
 
         #endregion
 
@@ -123,11 +124,10 @@ namespace WPS_DLL
         private BinaryWriter _prnWriter;
         private BinaryWriter _fileWriter;
         /// <summary>
-        /// bufferedData and TotalData are static, so every consumer instance shares them, and Start
-        /// on any instance zeroes bufferedData for all of them.
+        /// bufferedData and TotalData belong to this consumer and change under its lock.
         /// </summary>
-        private static long bufferedData;  //for buffering and Consumer state
-        private static long TotalData;  //for buffering
+        private long bufferedData;  //for buffering and Consumer state
+        private long TotalData;  //for buffering
         private object lockObj = new object(); 
         private volatile bool _isRunnning;
         private bool _disposedValue;
@@ -140,19 +140,22 @@ namespace WPS_DLL
         /// </summary>
         internal bool IsRunning { get { return _isRunnning; } private set => _isRunnning = value; } //For Check Consumer State
 
+        /// <summary>
+        /// The exception of a failed write, or null.
+        /// </summary>
+        internal Exception WriteError { get; private set; }
+
         #endregion
 
         #region Private Functions
 
         /// <summary>
-        /// Runs on a worker task. It drains the queue to both writers until cancellation, until
-        /// adding is complete and the queue is empty, or until a write fails.
+        /// Runs on a worker task. It drains the queue to both writers until its own token source
+        /// is cancelled, until adding is complete and the queue is empty, or until a write fails.
         /// </summary>
-        private void Process()
+        private void Process(CancellationTokenSource tokenSource)
         {
-            // A null token source counts as cancelled, so the loop ends once Dispose has cleared
-            // it.
-            while (!(_processCancellationTokenSource?.IsCancellationRequested ?? true))
+            while (!tokenSource.IsCancellationRequested)
             {
                 if (!(_queue.IsCompleted))
                 {
@@ -173,9 +176,10 @@ namespace WPS_DLL
                             {
                                 IsRunning = false;
                                 // The failure marks the consumer as not running so that pending
-                                // and future Add calls return at once. The exception faults the
-                                // worker task, and nothing here observes that task.
-                                throw new IOException();
+                                // and future Add calls return at once. The producer hands the
+                                // exception to its caller.
+                                WriteError = ex;
+                                return;
 
                             }
                             // Uses the same lock as Add, so the buffered count stays consistent
@@ -185,7 +189,7 @@ namespace WPS_DLL
                                 bufferedData -= data.Length;
                                 TotalData += data.Length;
                             }
-                            if (_processCancellationTokenSource?.IsCancellationRequested ?? true)
+                            if (tokenSource.IsCancellationRequested)
                             {
                                 break;
                             }
@@ -197,7 +201,7 @@ namespace WPS_DLL
                     }
                     else
                     {
-                        if ((_processCancellationTokenSource == null) || (_queueAddedEvent == null))
+                        if (_queueAddedEvent == null)
                         {
                             break;
                         }
@@ -206,7 +210,7 @@ namespace WPS_DLL
                             // Blocks until Stop cancels the token (index 0) or Add or EndOfData
                             // sets the event (index 1).
                             var index = WaitHandle.WaitAny(new WaitHandle[] {
-                            _processCancellationTokenSource.Token.WaitHandle,
+                            tokenSource.Token.WaitHandle,
                             _queueAddedEvent});
 
                             if (index == 0)
@@ -253,8 +257,9 @@ namespace WPS_DLL
             {
                 lock (lockObj)
                 {
-                    // Data added before Start or after Stop is discarded without any error.
-                    if (!this.IsRunning)
+                    // Data added before Start, after Stop or after EndOfData is discarded without
+                    // any error.
+                    if (!this.IsRunning || _queue.IsAddingCompleted)
                     {
                         return;
                     }
@@ -298,9 +303,9 @@ namespace WPS_DLL
                 if (_processCancellationTokenSource == null)
                     _processCancellationTokenSource = new CancellationTokenSource();
                 bufferedData = 0;
-                // The task is not kept or awaited, so exceptions from Process are never observed
-                // here.
-                var task = Task.Run(this.Process, _processCancellationTokenSource.Token);
+                // The task is not kept or awaited; a failed write is kept in WriteError.
+                var tokenSource = _processCancellationTokenSource;
+                var task = Task.Run(() => this.Process(tokenSource), tokenSource.Token);
             }
         }
         /// <summary>
@@ -310,8 +315,9 @@ namespace WPS_DLL
         {
             if (IsRunning)
             {
+                // Cancels at once, so the worker ends before a new Start replaces its token source.
                 if (!(_processCancellationTokenSource?.IsCancellationRequested ?? true))
-                    _processCancellationTokenSource?.CancelAfter(0);
+                    _processCancellationTokenSource?.Cancel();
                 IsRunning = false;
             }
         }

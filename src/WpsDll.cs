@@ -406,7 +406,7 @@ namespace WPS_DLL
                     int byteSiz = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
                     byte[] newData1 = new byte[byteSiz];
                     newData1 = br.ReadBytes(newData1.Length);
-                    newData.Initialize();
+                    Array.Clear(newData, 0, newData.Length);
                     // Rows longer than the output band are cut, and shorter ones are padded to the
                     // band width, so every forwarded row has exactly pathBandBit / 8 bytes.
                     System.Array.Copy(newData1, newData, Math.Min(byteSiz, newData.Length));
@@ -784,7 +784,7 @@ namespace WPS_DLL
                     int endPaper = (int)(5 * moeResolution / 25.4);
                     // The final feed moves the last printed line plus the end margin past the
                     // head, with the same direction sign as the pass feeds.
-                    QueFinalize(outWriter, paperFeed * revFeed, Dot2MoeDot(rtlFileHandler.currentBandTop - physicalHead.baseLine + endPaper) * revFeed);
+                    QueFinalize(outWriter, paperFeed * revFeed, (Dot2MoeDot(rtlFileHandler.currentBandTop - physicalHead.baseLine) + endPaper) * revFeed);
                     rtlFileHandler.endPickPrnData();
 
                     // Busy-waits until the consumer has written everything, while still honoring
@@ -926,7 +926,7 @@ namespace WPS_DLL
 
                     // This value is overwritten after the first scan and is only used for the
                     // first pass header.
-                    paperFeed = NozzleCheckPattern.commentSpace.Height * nozzleResolution / moeResolution;
+                    paperFeed = NozzleCheckPattern.commentSpace.Height * (moeResolution / nozzleResolution);
                     writeOutHeader(fileWriter, pmCommand, new Size(headImageWidth, job.orgFileImageSize.Height), job.bitPerPix.Value, job.inColorMode, NozzleCheckPattern.commentSpace.Height);
                     writeOutHeader(prnWriter, pmCommand, new Size(headImageWidth, job.orgFileImageSize.Height), job.bitPerPix.Value, job.inColorMode, NozzleCheckPattern.commentSpace.Height);
 
@@ -1018,7 +1018,7 @@ namespace WPS_DLL
                             prnData1.Add(NozzleCheckPattern.BitmapToArray(pattern, true));              // Clear
                         }
                         writePassHeader(fileWriter, wholePass + temp, 0, paperFeed);
-                        writePassHeader(prnWriter, wholePass + temp, 0, paperFeed);
+                        writePassHeader(prnWriter, wholePass + temp++, 0, paperFeed);
                         writePlaneData(fileWriter, prnData1);
                         writePlaneData(prnWriter, prnData1);
                         // Trailing blank passes advance a third of a head per pass. For example,
@@ -1271,7 +1271,7 @@ namespace WPS_DLL
                             prnData1.Add(NozzleCheckPattern.BitmapToArray(clear, true));                    // Clear
                         }
                         writePassHeader(fileWriter, wholePass + temp, 0, paperFeed);
-                        writePassHeader(prnWriter, wholePass + temp, 0, paperFeed);
+                        writePassHeader(prnWriter, wholePass + temp++, 0, paperFeed);
                         writePlaneData(fileWriter, prnData1);
                         writePlaneData(prnWriter, prnData1);
                         paperFeed = (cond.totalNozzle / 3) * (moeResolution / nozzleResolution);
@@ -1564,7 +1564,7 @@ namespace WPS_DLL
                     while (fileReader.BaseStream.Position < fileReader.BaseStream.Length)
                     {
                         int len = fileReader.BaseStream.Read(sbuf, 0, sbuf.Length);
-                        client.Send(sbuf, len, SocketFlags.Partial);
+                        client.Send(sbuf, len, SocketFlags.None);
                     }
                 }
 
@@ -1621,7 +1621,7 @@ namespace WPS_DLL
                 {
                     // Data is sent in slices no larger than the socket send buffer.
                     int slen = Math.Min(sendData.Length - pos, client.SendBufferSize);
-                    client.Send(sendData, pos, slen, SocketFlags.Partial);
+                    client.Send(sendData, pos, slen, SocketFlags.None);
                     pos += slen;
                 }
             }
@@ -1662,6 +1662,8 @@ namespace WPS_DLL
             }
             catch (Exception)
             {
+                // A failed connect also releases the waiting caller, whose send then fails.
+                connectDone.Set();
             }
         }
 
@@ -2070,12 +2072,10 @@ namespace WPS_DLL
                     StatusReport(ReportStatus.Status, (int)stateTrans);
                     var outWriter = new BinaryWriter(outPipe);
                     exitCode = (WpsErrorCode)(StartConversion(parameter, inputPmAns, rtlFile, outWriter));
-                    if (inPipe.IsConnected) inPipe.Close();
+                    inPipe.Close();
                     if (outPipe.IsConnected)
-                    {
                         outPipe.Flush();
-                        outPipe.Close();
-                    }
+                    outPipe.Close();
                 }
             }
             // The state returns to READY after every conversion attempt, so job settings must be
@@ -2219,7 +2219,7 @@ namespace WPS_DLL
                         stateTrans = WpsStatusCode.WPS_STATUS_CONFIGFILE;
 
 
-                        pmcommandStr = MakePMcomString(parameter, passRearrangementCondition);
+                        pmcommandStr = MakePMcomString(parameter, new PassRearrangementCondition(passDivConds));
                         StatusReport(ReportStatus.Status, (int)stateTrans);
                     }
                 }
@@ -2256,7 +2256,7 @@ namespace WPS_DLL
 
             WpsErrorCode exitCode = WpsErrorCode.WPS_ERROR_NONE;
 
-            if (passDivConds == null)
+            if (passDivConds == null || physicalHead == null)
             {
                 // No Printer Configuration / Option SET
                 stateTrans = WpsStatusCode.WPS_STATUS_READY;
@@ -2287,7 +2287,7 @@ namespace WPS_DLL
                 stateTrans = WpsStatusCode.WPS_STATUS_CONVERSION;
                 StatusReport(ReportStatus.Status, (int)stateTrans);
                 exitCode = (WpsErrorCode)(StartNozzleCheck2(parameter, passDivConds, inputPmAns, outPipe, null));
-                if (outPipe.IsConnected) outPipe.Close();
+                outPipe.Close();
             }
             return (int)exitCode;
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using PrinterStub;
 using Xunit;
 
@@ -50,13 +51,15 @@ namespace WPS_DLL.Tests
         }
 
         [Fact]
-        public void PartialSendToNoListenerGivesNull()
+        public async Task SendsToNoListenerReturnWithoutWaiting()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Assert.Null(WpsDll.StartClientForPartialDataSend("127.0.0.1", port));
+            var send = Task.Run(() => new WpsDll().StartClient("127.0.0.1", port, Data));
+            Assert.Same(send, await Task.WhenAny(send, Task.Delay(10000)));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -29,6 +30,18 @@ namespace WPS_DLL.Tests
             Assert.All(output.Passes, pass => Assert.Equal(4, pass.Planes.Count));
             Assert.All(output.Passes, pass => Assert.All(pass.Planes, plane => Assert.Equal(8, plane.Count)));
             Assert.Equal(new[] { 0, 1, 0, 1 }, output.Passes.Take(4).Select(p => p.Cr));
+            // The 5 mm end margin (1417 at 7200) and at most the job's 34 lines of 6 units.
+            Assert.InRange(output.EndFeed - 1417, -34 * 6, 34 * 6);
+        }
+
+        [Fact]
+        public void HeadBuffersFromTheSharedPoolStartBlank()
+        {
+            // Buffers that the host process used and gave back to the shared pool.
+            var used = Enumerable.Range(0, 16).Select(i => System.Buffers.ArrayPool<byte>.Shared.Rent(64)).ToList();
+            used.ForEach(buffer => { buffer[0] = 0xFF; System.Buffers.ArrayPool<byte>.Shared.Return(buffer); });
+            // The start edge leaves nozzles without a line, which print the head's blank buffer.
+            Assert.Equal(Host.JobDots(Host.SampleJob()), Convert("--edgeProcess=1,0").Dots());
         }
 
         [Fact]
@@ -129,6 +142,53 @@ namespace WPS_DLL.Tests
                         else
                             Assert.Equal(before, after);
                     }
+        }
+
+        [Fact]
+        public void LayerOffsetOnHeadsThatShareAnInputPlane()
+        {
+            string folder = Host.ZipFolder();
+            File.WriteAllText(Path.Combine(folder, "SAMPLE.WPS"), File.ReadAllText(Path.Combine(Host.Settings, "SAMPLE.WPS"))
+                .Replace("<v2iTable><string>4,1,2,3,4</string></v2iTable>", "<v2iTable><string>4,1,1,1,1</string></v2iTable>"));
+            Assert.NotNull(Host.JobSettings(folder, Host.SampleJob(), exe: true));
+            Assert.Equal(0, Host.Options("--layerOffset=(1,8,0)"));
+        }
+
+        [Fact]
+        public void OutputPipeClosedByTheHostIsAPipeError()
+        {
+            byte[] job = Host.SampleJob();
+            Assert.NotNull(Host.JobSettings(Host.ZipFolder(), job));
+            int result;
+            Host.Convert(job, out result, hangUp: true);
+            Assert.Equal(-5, result);
+        }
+
+        [Fact]
+        public void DataAddedAfterTheEndOfProduceIsDropped()
+        {
+            var output = new BlockingStream();
+            var producer = new QueueProducer(new BinaryWriter(output), null);
+            producer.StartConsumer();
+            producer.AddData(new byte[] { 1 });
+            producer.EndOfProduce();
+            // The consumer is still writing the first chunk.
+            producer.AddData(new byte[] { 2 });
+            output.Release.Set();
+            while (producer.IsConsumerRunning) { }
+            Assert.Equal(new byte[] { 1 }, output.ToArray());
+        }
+
+        /// <summary>A stream whose writes wait until Release is set.</summary>
+        private class BlockingStream : MemoryStream
+        {
+            public readonly System.Threading.ManualResetEvent Release = new System.Threading.ManualResetEvent(false);
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                Release.WaitOne();
+                base.Write(buffer, offset, count);
+            }
         }
 
         [Fact]

@@ -99,9 +99,10 @@ namespace WPS_DLL.Tests
 
         /// <summary>
         /// Runs a host-side output pipe, calls start with its name, and returns the result with
-        /// what came out of the pipe (null when the library never connected).
+        /// what came out of the pipe (null when the library never connected, or with hangUp, when
+        /// the host closes the pipe as soon as the library connects).
         /// </summary>
-        public static byte[] ReadOutput(Func<string, int> start, out int result)
+        public static byte[] ReadOutput(Func<string, int> start, out int result, bool hangUp = false)
         {
             string name = "wpsout" + Guid.NewGuid().ToString("N");
             using (var pipe = new NamedPipeServerStream(name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
@@ -109,6 +110,11 @@ namespace WPS_DLL.Tests
                 var reader = Task.Run(() =>
                 {
                     pipe.WaitForConnection();
+                    if (hangUp)
+                    {
+                        pipe.Dispose();
+                        return null;
+                    }
                     var output = new MemoryStream();
                     pipe.CopyTo(output);
                     return output.ToArray();
@@ -119,7 +125,7 @@ namespace WPS_DLL.Tests
         }
 
         /// <summary>WpsConversionStart with the job written into a host-side input pipe.</summary>
-        public static byte[] Convert(byte[] job, out int result, string answer = Answer)
+        public static byte[] Convert(byte[] job, out int result, string answer = Answer, bool hangUp = false)
         {
             string name = "wpsin" + Guid.NewGuid().ToString("N");
             using (var pipe = new NamedPipeServerStream(name, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
@@ -137,7 +143,7 @@ namespace WPS_DLL.Tests
                     IntPtr outPtr = Marshal.StringToHGlobalUni(outName);
                     try { return WpsDll.WpsConversionStart(ans, answer.Length, inPtr, outPtr); }
                     finally { Marshal.FreeHGlobal(ans); Marshal.FreeHGlobal(inPtr); Marshal.FreeHGlobal(outPtr); }
-                }, out result);
+                }, out result, hangUp);
             }
         }
 
@@ -199,6 +205,8 @@ namespace WPS_DLL.Tests
         public string Pm;
         public List<Pass> Passes = new List<Pass>();
         public int FinalFeed;
+        /// <summary>The last feed, ESC*h&lt;n&gt;F: the end margin past the last line.</summary>
+        public int EndFeed;
         /// <summary>The stream ends in exactly the raster end command and the reset.</summary>
         public bool Ended;
 
@@ -212,6 +220,8 @@ namespace WPS_DLL.Tests
             {
                 if (c.Item1 == 'h' && c.Item3 == 'P')
                     feed += int.Parse(c.Item2);
+                else if (c.Item1 == 'h' && c.Item3 == 'F')
+                    EndFeed = int.Parse(c.Item2);
                 else if (c.Item1 == 'p' && c.Item3 == 'P' && c.Item2.StartsWith("-"))
                 {
                     Passes.Add(pass = new Pass { Number = -int.Parse(c.Item2), Feed = feed });

@@ -10,9 +10,9 @@ namespace WPS_DLL.Tests
         private const string DeviceDefaults = "@CL-4;";
 
         /// <summary>Job settings, then WpsNozzleCheckSetting with the job's PM commands.</summary>
-        private static string Setting()
+        private static string Setting(string jobPq = "1")
         {
-            Host.JobSettings(Host.ZipFolder(), Host.SampleJob());
+            Host.JobSettings(Host.ZipFolder(), Host.SampleJob(jobPq));
             IntPtr model = Marshal.StringToHGlobalAuto("SAMPLE");
             IntPtr basePm = Marshal.StringToHGlobalAuto("\x07PtMngCom*ID1;*PQ1;*WL0;*IP2,2;*FF0;");
             IntPtr defaults = Marshal.StringToHGlobalAnsi(DeviceDefaults);
@@ -78,6 +78,15 @@ namespace WPS_DLL.Tests
                 // The first check scan also carries the nozzle numbers.
                 Assert.True(Set(scans[1].Planes[pair * 2][0]).Length > 32);
             }
+        }
+
+        [Fact]
+        public void NozzleCheckSettingTakesThePassDivisionConditionOfItsPq()
+        {
+            // Job settings for PQ2, the nozzle check for PQ1.
+            string pm = Setting("2");
+            Assert.Contains("*HC9;", pm);
+            Assert.Contains("*FC9;", pm);
         }
 
         [Fact]
