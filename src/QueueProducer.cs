@@ -22,7 +22,17 @@ namespace WPS_DLL
         /// Check the consumer is running. Throws the exception of a failed write, so the caller
         /// learns that the output is incomplete.
         /// </summary>
-        public bool IsConsumerRunning { get { if (_consumer.WriteError != null) throw _consumer.WriteError; return _consumer.IsRunning; } }
+        public bool IsConsumerRunning
+        {
+            get
+            {
+                // Read first: a failed write sets WriteError before it clears IsRunning.
+                bool running = _consumer.IsRunning;
+                if (_consumer.WriteError != null)
+                    throw _consumer.WriteError;
+                return running;
+            }
+        }
 
         #endregion
 
@@ -174,11 +184,11 @@ namespace WPS_DLL
                             }
                             catch (Exception ex)
                             {
-                                IsRunning = false;
-                                // The failure marks the consumer as not running so that pending
-                                // and future Add calls return at once. The producer hands the
-                                // exception to its caller.
+                                // The producer hands the exception to its caller. The failure
+                                // marks the consumer as not running so that pending and future
+                                // Add calls return at once.
                                 WriteError = ex;
+                                IsRunning = false;
                                 return;
 
                             }

@@ -6,6 +6,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 // WpsDll keeps all its state in statics.
@@ -99,10 +100,10 @@ namespace WPS_DLL.Tests
 
         /// <summary>
         /// Runs a host-side output pipe, calls start with its name, and returns the result with
-        /// what came out of the pipe (null when the library never connected, or with hangUp, when
-        /// the host closes the pipe as soon as the library connects).
+        /// what came out of the pipe (null when the library never connected, or with hungUp, when
+        /// the host closes the pipe as soon as the library connects and then sets hungUp).
         /// </summary>
-        public static byte[] ReadOutput(Func<string, int> start, out int result, bool hangUp = false)
+        public static byte[] ReadOutput(Func<string, int> start, out int result, ManualResetEventSlim hungUp = null)
         {
             string name = "wpsout" + Guid.NewGuid().ToString("N");
             using (var pipe = new NamedPipeServerStream(name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
@@ -110,9 +111,10 @@ namespace WPS_DLL.Tests
                 var reader = Task.Run(() =>
                 {
                     pipe.WaitForConnection();
-                    if (hangUp)
+                    if (hungUp != null)
                     {
                         pipe.Dispose();
+                        hungUp.Set();
                         return null;
                     }
                     var output = new MemoryStream();
@@ -124,15 +126,20 @@ namespace WPS_DLL.Tests
             }
         }
 
-        /// <summary>WpsConversionStart with the job written into a host-side input pipe.</summary>
+        /// <summary>
+        /// WpsConversionStart with the job written into a host-side input pipe; with hangUp, once
+        /// the host has closed the output pipe.
+        /// </summary>
         public static byte[] Convert(byte[] job, out int result, string answer = Answer, bool hangUp = false)
         {
+            var hungUp = hangUp ? new ManualResetEventSlim() : null;
             string name = "wpsin" + Guid.NewGuid().ToString("N");
             using (var pipe = new NamedPipeServerStream(name, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
             {
                 var writer = Task.Run(() =>
                 {
                     pipe.WaitForConnection();
+                    hungUp?.Wait();
                     try { pipe.Write(job, 0, job.Length); pipe.Flush(); }
                     catch (IOException) { }
                 });
@@ -143,7 +150,7 @@ namespace WPS_DLL.Tests
                     IntPtr outPtr = Marshal.StringToHGlobalUni(outName);
                     try { return WpsDll.WpsConversionStart(ans, answer.Length, inPtr, outPtr); }
                     finally { Marshal.FreeHGlobal(ans); Marshal.FreeHGlobal(inPtr); Marshal.FreeHGlobal(outPtr); }
-                }, out result, hangUp);
+                }, out result, hungUp);
             }
         }
 
