@@ -291,8 +291,8 @@ namespace WPS_DLL
         /// </summary>
         internal void EndOfData()
         {
-            // After this call, any later Add on the queue throws; a consumer cannot be restarted
-            // for another job once adding is complete.
+            // After this call, any later Add is discarded; a consumer cannot be restarted for
+            // another job once adding is complete.
             _queue.CompleteAdding();
             _queueAddedEvent?.Set();
         }
