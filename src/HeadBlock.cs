@@ -32,15 +32,15 @@ namespace WPS_DLL
         /// Converts a nozzle position into a raster line relative to the block base: position *
         /// passPf / outStep lines above headBlockBase.
         /// </summary>
-        public int GetTopLine(int headBlockBase, int pasPF) => headBlockBase - Location * pasPF / outStep;
-        public int GetStartLine(int headBlockBase, int pasPF) => headBlockBase - startNozzle * pasPF / outStep;
+        public int GetTopLine(int headBlockBase, int passPf) => headBlockBase - Location * passPf / outStep;
+        public int GetStartLine(int headBlockBase, int passPf) => headBlockBase - startNozzle * passPf / outStep;
 		/// <summary>
 		/// Nozzle 1 is the startNozzle line, and each later nozzle lies nozzleStep positions closer
 		/// to the top. For example, startLine 100, step 2, passPf 4, outStep 2: nozzle 3 is at 100
 		/// + 2*2*4/2 = 108.
 		/// </summary>
-		public int GetNozzleLine(int headBlockBase, int pasPF, int nozzleNumber) => GetStartLine(headBlockBase, pasPF)
-            + (nozzleNumber - 1) * nozzleStep * pasPF / outStep;
+		public int GetNozzleLine(int headBlockBase, int passPf, int nozzleNumber) => GetStartLine(headBlockBase, passPf)
+            + (nozzleNumber - 1) * nozzleStep * passPf / outStep;
 
         /// <summary>
         /// Point data bands for each nozzle
@@ -303,7 +303,7 @@ namespace WPS_DLL
                     if (printEffects.ContainsKey(effect.Key))
                         continue;
                     var printEffect = new PrintEffect(baseFolder, printerName, effect.Value.name, 0, 0, 0, job.bitPerPix.GetValueOrDefault(),
-                        new Point(effect.Value.crOffset, effect.Value.pfOffset), job.efPamarm);
+                        new Point(effect.Value.crOffset, effect.Value.pfOffset), job.efParam);
                     if (printEffect.maskData.Count == 0)
                     {
                         b = false;
@@ -320,7 +320,7 @@ namespace WPS_DLL
                         continue;
                     // The variant file named with the effect parameter is tried first, then the
                     // plain name.
-                    string effectPath = Path.Combine(baseFolder, effect.Value.name + "_" + job.efPamarm + ".eff");
+                    string effectPath = Path.Combine(baseFolder, effect.Value.name + "_" + job.efParam + ".eff");
                     if (!File.Exists(effectPath))
                         effectPath = Path.Combine(baseFolder, effect.Value.name + ".eff");
                     var printEffect = new PrintEffect(effectPath, 0, 0, 0, job.bitPerPix.GetValueOrDefault(),

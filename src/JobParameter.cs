@@ -27,7 +27,7 @@ namespace WPS_DLL
         public Size orgFileImageSize;
         public int? compressMode;
 
-        public string efPamarm;
+        public string efParam;
         public string pmCommands;
 
 
@@ -65,7 +65,7 @@ namespace WPS_DLL
             pmcStart = 0;
             startRasterData = -1;
 
-            efPamarm = null;
+            efParam = null;
 
             planeSelection = new List<int>();
             layerSelection = new List<int>();
@@ -274,12 +274,12 @@ namespace WPS_DLL
                     orgStart = -1;
                     break;
                 }
-                efPamarm = enc.GetString(orgFileHeader, orgStart + 3, orgEnd - orgStart - 3);
+                efParam = enc.GetString(orgFileHeader, orgStart + 3, orgEnd - orgStart - 3);
                 break;
             }
             if (orgStart < 0)
             {
-                efPamarm = null;
+                efParam = null;
             }
 
             //印字回数

@@ -43,7 +43,7 @@ namespace WPS_DLL
         } = new List<List<IMemoryOwner<byte>>>();
 
         private MemoryPool<byte> pool = MemoryPool<byte>.Shared;
-        public int resolutionMultiPly = 1;
+        public int resolutionMultiply = 1;
         public bool isFinal
         {
             get;
@@ -58,7 +58,7 @@ namespace WPS_DLL
         } = -1;
         private int prevBaseDiff = Int32.MinValue;
 
-        private int virtualHozzleTop;
+        private int virtualNozzleTop;
         private int virtualNozzleStart;
         private int passPf;
 
@@ -78,7 +78,7 @@ namespace WPS_DLL
                 this.nozzleData.Add(new List<IMemoryOwner<byte>>());
                 this.blankBand.Add(new List<IMemoryOwner<byte>>());
 
-                for (int nazl = 0; nazl < numberOfNozzle[iCh]; nazl++)
+                for (int iNozzle = 0; iNozzle < numberOfNozzle[iCh]; iNozzle++)
                 {
                     // Every nozzle starts pointing at the one shared zeroData buffer, so a blank
                     // nozzle costs no extra memory and zeroData must outlive all nozzle lists.
@@ -130,10 +130,10 @@ namespace WPS_DLL
         }
 
         // 追従型に対応 bandBase理、base行を踏まえてVH座標をベッド位置に再配置
-        public bool ArrangeVirtualHead(int headBlckBase, List<VirtualHead> virtuals, bool forceExec = false)
+        public bool ArrangeVirtualHead(int headBlockBase, List<VirtualHead> virtuals, bool forceExec = false)
         {
             bool hit = false;
-            int dif = headBlckBase - baseLine;
+            int dif = headBlockBase - baseLine;
             // An unchanged base difference means the band layout from the previous call is still
             // valid, so the work is skipped unless forceExec is set.
             if (dif == prevBaseDiff && !forceExec)
@@ -172,7 +172,7 @@ namespace WPS_DLL
                             // 行上げと、ノズルの垂れ下がりを反映させる
 
                             loc = numberOfNozzle[vh.outChannel-1] * nozzleStep[vh.outChannel-1] - loc ;
-                            int bandLine = vh.GetStartLine(headBlckBase, passPf); 
+                            int bandLine = vh.GetStartLine(headBlockBase, passPf); 
 
                             int headLine = headStart;
                             for (int i = 0; i < vh.numNozzle; i++)
@@ -180,13 +180,13 @@ namespace WPS_DLL
                                 // Virtual nozzle i lands at its line scaled by the ratio of
                                 // virtual to physical nozzle step; lines that miss a physical
                                 // nozzle are dropped.
-                                int nzle = GetNozzleFromLine(vh.outChannel, bandLine + i * passPf * vh.nozzleStep / nozzleStep[vh.outChannel-1], passPf);
+                                int nozzle = GetNozzleFromLine(vh.outChannel, bandLine + i * passPf * vh.nozzleStep / nozzleStep[vh.outChannel-1], passPf);
 
                                 if (vh.outChannel < 5 && i != 0 && i != vh.numNozzle - 1)
                                 {
                                 }
-                                if (nzle > 0)
-                                    nozzleData[vh.outChannel-1][nzle - 1] = vh.bandData[i];
+                                if (nozzle > 0)
+                                    nozzleData[vh.outChannel-1][nozzle - 1] = vh.bandData[i];
 
                             }
                             hit = true;
@@ -197,7 +197,7 @@ namespace WPS_DLL
             return hit;
         }
 
-        public bool RepeatCurrentBand(int headBlckBase, List<int> planeSelection, List<VirtualHead> virtuals)
+        public bool RepeatCurrentBand(int headBlockBase, List<int> planeSelection, List<VirtualHead> virtuals)
         {
             bool hit = false;
             // Reuses the base difference stored by the last ArrangeVirtualHead call, so that call
@@ -233,17 +233,17 @@ namespace WPS_DLL
                         // 行上げと、ノズルの垂れ下がりを反映させる
 
                         loc = numberOfNozzle[vh.outChannel - 1] * nozzleStep[vh.outChannel - 1] - loc;
-                        int bandLine = vh.GetStartLine(headBlckBase, passPf);
+                        int bandLine = vh.GetStartLine(headBlockBase, passPf);
 
                         int headLine = headStart;
                         for (int i = 0; i < vh.numNozzle; i++)
                         {
                             // Unlike ArrangeVirtualHead, lines advance by one pass per nozzle with
                             // no step ratio.
-                            int nzle = GetNozzleFromLine(vh.outChannel, bandLine + i * passPf, passPf);
+                            int nozzle = GetNozzleFromLine(vh.outChannel, bandLine + i * passPf, passPf);
 
-                            if (nzle > 0)
-                                nozzleData[vh.outChannel - 1][nzle - 1] = vh.bandData[i];
+                            if (nozzle > 0)
+                                nozzleData[vh.outChannel - 1][nozzle - 1] = vh.bandData[i];
 
                         }
                         hit = true;
@@ -254,11 +254,11 @@ namespace WPS_DLL
         }
 
         // bandbase からヘッド位置を更新
-        public int ProceedPass(int headBlckBase, int feedDot, int jobHeight)
+        public int ProceedPass(int headBlockBase, int feedDot, int jobHeight)
         {
             int ret = 0;
             // データバンドが1pass分に足りていない
-            if (baseLine > headBlckBase)
+            if (baseLine > headBlockBase)
             {
                 // When the base line is already past the band base, only the remainder of the feed
                 // below one pass is fed.
@@ -287,11 +287,11 @@ namespace WPS_DLL
 
             }
             // overflow処理
-            else if (headBlckBase - baseLine < feedDot)
+            else if (headBlockBase - baseLine < feedDot)
             {
                 // Feed is limited to reach the band base exactly, so the head never runs past the
                 // available band data.
-                ret = headBlckBase - baseLine;
+                ret = headBlockBase - baseLine;
                 edgeProcess = false;
             }
             else

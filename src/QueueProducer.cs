@@ -139,7 +139,7 @@ namespace WPS_DLL
         private long bufferedData;  //for buffering and Consumer state
         private long TotalData;  //for buffering
         private object lockObj = new object(); 
-        private volatile bool _isRunnning;
+        private volatile bool _isRunning;
         private bool _disposedValue;
         #endregion
 
@@ -148,7 +148,7 @@ namespace WPS_DLL
         /// <summary>
         /// Check the consumer is running.
         /// </summary>
-        internal bool IsRunning { get { return _isRunnning; } private set => _isRunnning = value; } //For Check Consumer State
+        internal bool IsRunning { get { return _isRunning; } private set => _isRunning = value; } //For Check Consumer State
 
         /// <summary>
         /// The exception of a failed write, or null.

@@ -176,13 +176,13 @@ namespace WPS_DLL
             // The division by passCR is integer division done before padding, so any remainder
             // bits are dropped before rounding. The multiply is in int, so Width * bitPerPix must
             // fit in 32 bits before the cast to ulong.
-            ulong xfsway = (ulong)(imageSize.Width * bitPerPix / passCR);
+            ulong bandBit = (ulong)(imageSize.Width * bitPerPix / passCR);
             // Rounds the per-pass bit width up to the next multiple of 64 so every band row is a
             // whole number of 8-byte words. For example, width 1000 at 2 bits per pixel split over
             // 2 CR passes gives 1000 bits, which is padded to 1024; a value already at 1024 is
             // left unchanged.
-            xfsway = (xfsway % 64ul) > 0 ? (xfsway + 63) / 64 * 64 : xfsway;
-            bandTotalBit = xfsway;
+            bandBit = (bandBit % 64ul) > 0 ? (bandBit + 63) / 64 * 64 : bandBit;
+            bandTotalBit = bandBit;
 
             string cmdString = "\x1b*r" + ((ulong)(imageSize.Width * bitPerPix)).ToString() + "S";
             if (imageSize.Height > 0) cmdString += "\x1b*r" + imageSize.Height.ToString() + "T";
@@ -192,8 +192,8 @@ namespace WPS_DLL
             // pathBandBit and bandTotalBit keep the padded width. QueAttachData later sizes its
             // replacement rows from pathBandBit / 8, so this header must be queued before attach
             // data is processed.
-            pathBandBit = xfsway;
-            cmdString = "\x1b*h" + xfsway.ToString() + "S";
+            pathBandBit = bandBit;
+            cmdString = "\x1b*h" + bandBit.ToString() + "S";
             outWriter.AddData(Encoding.ASCII.GetBytes(cmdString));
 
             cmdString = "\x1b*r-" + simpleColorMode.ToString() + "U";
@@ -403,13 +403,13 @@ namespace WPS_DLL
                     }
                     // The byte count is the text between "\x1b*b" and the final V. For example,
                     // "\x1b*b128V" gives 128.
-                    int byteSiz = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
-                    byte[] newData1 = new byte[byteSiz];
+                    int byteSize = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
+                    byte[] newData1 = new byte[byteSize];
                     newData1 = br.ReadBytes(newData1.Length);
                     Array.Clear(newData, 0, newData.Length);
                     // Rows longer than the output band are cut, and shorter ones are padded to the
                     // band width, so every forwarded row has exactly pathBandBit / 8 bytes.
-                    System.Array.Copy(newData1, newData, Math.Min(byteSiz, newData.Length));
+                    System.Array.Copy(newData1, newData, Math.Min(byteSize, newData.Length));
                     wcmd = String.Format("\x1b*b{0}V", newData.Length);
                     outWriter.AddData(Encoding.ASCII.GetBytes(wcmd));
                     // A copy is queued because newData is reused for the next row.
@@ -540,7 +540,7 @@ namespace WPS_DLL
         }
 
         // Function for output PRN data
-        private static int StartConversion(JobParameter job, string pmAns, InBandManager2 rtlFileHandler, BinaryWriter prnStream, bool showProgrress = false)
+        private static int StartConversion(JobParameter job, string pmAns, InBandManager2 rtlFileHandler, BinaryWriter prnStream, bool showProgress = false)
         {
             if (job.pmCommands.Length <= 0) return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
             if (pmAns.Length <= 0) return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
@@ -687,7 +687,7 @@ namespace WPS_DLL
                         else
                             StatusReport(ReportStatus.Progress, -1);
 
-                        if (showProgrress) Console.Write((headBlock.currentPass).ToString() + "/" + wholePass.ToString() + "\r");
+                        if (showProgress) Console.Write((headBlock.currentPass).ToString() + "/" + wholePass.ToString() + "\r");
                         StatusReport(ReportStatus.Spool, offsetCR);
                         // Cancellation is checked once per pass, so a terminate request takes
                         // effect at the next pass boundary.
@@ -764,7 +764,7 @@ namespace WPS_DLL
                     // loop may not run at all.
                     while ((headBlock.startLine < rtlFileHandler.currentBandTop + blankBand))
                     {
-                        if (showProgrress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
+                        if (showProgress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
                         if (cancelTransform)
                         {
                             rtlFileHandler.endPickPrnData();
@@ -849,7 +849,7 @@ namespace WPS_DLL
 
 
         // Function for output PNZ data
-        private static int StartNozzleCheck(JobParameter job, PassDivCond cond, string pmAns, PipeStream prnStream, PipeStream fileStream, bool showProgrress = false)
+        private static int StartNozzleCheck(JobParameter job, PassDivCond cond, string pmAns, PipeStream prnStream, PipeStream fileStream, bool showProgress = false)
         {
             if (job.pmCommands.Length <= 0) return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
             if (pmAns.Length <= 0) return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
@@ -933,7 +933,7 @@ namespace WPS_DLL
 
                     for (int scanNum = 0; scanNum < wholePass && (passComplete == false); scanNum++)
                     {
-                        if (showProgrress) Console.Write((scanNum + 1).ToString() + "/" + wholePass.ToString() + "\r");
+                        if (showProgress) Console.Write((scanNum + 1).ToString() + "/" + wholePass.ToString() + "\r");
                         if (job.orgFileImageSize.Height > 0)
                             StatusReport(ReportStatus.Progress, scanNum * 99 / wholePass + 1);
                         else
@@ -1004,7 +1004,7 @@ namespace WPS_DLL
                     int progress = 0;
                     while (offsetCR < (outBandEnd + blankBand))
                     {
-                        if (showProgrress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
+                        if (showProgress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
                         if (cancelTransform) throw new TaskCanceledException();
 
                         // Accumulates the reverse of every trailing feed, and this is sent as the
@@ -1068,7 +1068,7 @@ namespace WPS_DLL
         }
 
         // Function for output small PNZ data for Nozzle-check
-        private static int StartNozzleCheck2(JobParameter job, PassDivCond cond, string pmAns, PipeStream prnStream, PipeStream fileStream, bool showProgrress = false)
+        private static int StartNozzleCheck2(JobParameter job, PassDivCond cond, string pmAns, PipeStream prnStream, PipeStream fileStream, bool showProgress = false)
         {
             if (job.pmCommands.Length <= 0) return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
             if (pmAns.Length <= 0) return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
@@ -1162,7 +1162,7 @@ namespace WPS_DLL
                     for (int step = 0; step < job.inColorMode && (passComplete == false); step += 2)
                         for (int colorNum = 0; colorNum < nozzleCheckRuns && (passComplete == false); colorNum++)
                         {
-                            if (showProgrress) Console.Write((step * nozzleCheckRuns + colorNum + 1).ToString() + "/" + wholePass.ToString() + "\r");
+                            if (showProgress) Console.Write((step * nozzleCheckRuns + colorNum + 1).ToString() + "/" + wholePass.ToString() + "\r");
                             if (job.orgFileImageSize.Height > 0)
                                 StatusReport(ReportStatus.Progress, (step / 2 * nozzleCheckRuns + colorNum) * 99 / wholePass + 1);
                             else
@@ -1260,7 +1260,7 @@ namespace WPS_DLL
                     // nozzle-check routine.
                     while (blankBand > 0 && offsetCR < (outBandEnd + blankBand))
                     {
-                        if (showProgrress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
+                        if (showProgress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
                         if (cancelTransform) throw new TaskCanceledException();
 
                         revFeed -= paperFeed;
@@ -1364,10 +1364,10 @@ namespace WPS_DLL
                     {
                         continue;
                     }
-                    int byteSiz = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
-                    byte[] newData1 = new byte[byteSiz];
+                    int byteSize = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
+                    byte[] newData1 = new byte[byteSize];
                     newData1 = br.ReadBytes(newData1.Length);
-                    Array.Copy(newData1, newData, Math.Min(byteSiz, (int)parameter.BandByteWidth));
+                    Array.Copy(newData1, newData, Math.Min(byteSize, (int)parameter.BandByteWidth));
                     wcmd = String.Format("\x1b*b{0}V", parameter.BandByteWidth);
                     outWriter.Write(Encoding.ASCII.GetBytes(wcmd));
                     outWriter.Write(newData);
@@ -1391,9 +1391,9 @@ namespace WPS_DLL
             // Unlike QueOutHeader, the width is padded first and then divided by the pass count.
             // The count is halved when expandPass is set, so this header follows the pass division
             // condition, not the rearrangement condition.
-            ulong xfsway = (ulong)(imageSize.Width * bitPerPix);
-            xfsway = (xfsway % 64ul) > 0 ? (xfsway + 63) / 64 * 64 : xfsway;
-            bandTotalBit = xfsway;
+            ulong bandBit = (ulong)(imageSize.Width * bitPerPix);
+            bandBit = (bandBit % 64ul) > 0 ? (bandBit + 63) / 64 * 64 : bandBit;
+            bandTotalBit = bandBit;
 
             string cmdString = "\x1b*r" + ((ulong)(imageSize.Width * bitPerPix)).ToString() + "S";
             if (imageSize.Height > 0) cmdString += "\x1b*r" + imageSize.Height.ToString() + "T";
@@ -1403,8 +1403,8 @@ namespace WPS_DLL
             int div = passDivConds.passCR / (passDivConds.expandPass ? 2 : 1);
             // Example: 1024 bits with passCR 4 and expandPass set gives 1024 / 2 = 512.
             // passDivConds must be set and its divisor must not be 0.
-            pathBandBit = xfsway / (ulong)div;
-            cmdString = "\x1b*h" + (xfsway / (ulong)div).ToString() + "S";
+            pathBandBit = bandBit / (ulong)div;
+            cmdString = "\x1b*h" + (bandBit / (ulong)div).ToString() + "S";
             PipeWriter(outWriter, Encoding.ASCII.GetBytes(cmdString));
 
             cmdString = "\x1b*r-" + simpleColorMode.ToString() + "U";
@@ -2215,7 +2215,7 @@ namespace WPS_DLL
                         parameter.orgFileImageSize = NozzleCheckPattern.GetPattern2Size(passDivConds, parameter.inColorMode.Value, nozzleCheckStep, nozzleCheckWidth);
                         parameter.bitPerPix = 1;
                         onePassAddFlag = 0;
-                        passDivConds.efNum = parameter.efPamarm;
+                        passDivConds.efNum = parameter.efParam;
                         stateTrans = WpsStatusCode.WPS_STATUS_CONFIGFILE;
 
 
@@ -2680,7 +2680,7 @@ namespace WPS_DLL
                         if (job.printQuality == pass.pq && job.wl == pass.wl)
                         {
                             passCond = new PassRearrangementCondition(xmlWork);
-                            passCond.ef = job.efPamarm;
+                            passCond.ef = job.efParam;
                             // Band bytes per CR pass, rounded up and then padded to a multiple of
                             // 8. For example, 1000 bytes over 2 passes gives 500, padded to 504;
                             // 1001 bytes gives 501, padded to 504.
@@ -2847,7 +2847,7 @@ namespace WPS_DLL
                 // The resolution multiplier is set only when the head resolution is an exact
                 // multiple of the answered one; otherwise it keeps its previous value.
                 if ((phyHead.resolution % resol) == 0)
-                    phyHead.resolutionMultiPly = phyHead.resolution / resol;
+                    phyHead.resolutionMultiply = phyHead.resolution / resol;
             }
             else
                 return WpsErrorCode.WPS_ERROR_PRINTER;
