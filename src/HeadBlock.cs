@@ -121,10 +121,10 @@ namespace WPS_DLL
             return corrNzlList;
         }
 
-        bool checkNgNozzleDuplication(int target, List<int> numericUps)
+        bool checkNgNozzleDuplication(int target, List<int> ngNozzles)
         {
             bool b = false;
-            foreach (int a in numericUps)
+            foreach (int a in ngNozzles)
             {
                 if (target == a)
                 {
@@ -212,9 +212,9 @@ namespace WPS_DLL
             List<int> nozzleStep = new List<int>(physicalHead.numberOfChannel);
             foreach (var vh in passCondition.virtualHeadTable)
             {
-                int phaseStep = passCond.v2p[i]; //物理ヘッド
-				int virtualHeadChannel = passCond.v2i[i]; //i版
-				string id = $"{i}:{virtualHeadChannel}-{phaseStep}";
+                int outChannel = passCond.v2p[i]; //物理ヘッド
+				int inChannel = passCond.v2i[i]; //i版
+				string id = $"{i}:{inChannel}-{outChannel}";
                 // Divides the input width by passCr, rounding up, and then rounds to a multiple of
                 // 8 bytes. For example, width 100 with passCr 3 gives 34 and then 40.
                 ulong bandWidth = ((ulong)((long)job.BandByteWidth
@@ -234,9 +234,9 @@ namespace WPS_DLL
                             break;
                         }
                     }
-                virtualHeads.Add(new VirtualHead(id, vh, bandWidth, virtualHeadChannel,phaseStep, belongingLayer,
-                    phaseStep>0? physicalHead.nozzleStep[phaseStep-1]:1,
-                    phaseStep>0? physicalHead.location[phaseStep-1]:0
+                virtualHeads.Add(new VirtualHead(id, vh, bandWidth, inChannel,outChannel, belongingLayer,
+                    outChannel>0? physicalHead.nozzleStep[outChannel-1]:1,
+                    outChannel>0? physicalHead.location[outChannel-1]:0
                     ));
                 // maxStep must be the largest nozzle step of any head, because topLine and
                 // startLine divide by it.
@@ -388,12 +388,12 @@ namespace WPS_DLL
                 // The format is "ch-nozzle" items separated by commas. A bare number reuses the
                 // last channel seen, and items before any channel are ignored. A non-numeric token
                 // throws.
-                string[] _useNozzles = ngNozzles.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] ngItems = ngNozzles.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 int channel = -1;
-                Dictionary<int, List<int>> _useNozzlesDic = new Dictionary<int, List<int>>();
-                foreach (string _useNozzle in _useNozzles)
+                Dictionary<int, List<int>> ngNozzlesByChannel = new Dictionary<int, List<int>>();
+                foreach (string ngItem in ngItems)
                 {
-                    string[] uns = _useNozzle.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] uns = ngItem.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
                     int nozzle = -1;
                     if (uns.Length > 1)
                     {
@@ -404,15 +404,15 @@ namespace WPS_DLL
                         nozzle = int.Parse(uns[0]);
                     if (channel > 0 && nozzle > 0)
                     {
-                        if (!_useNozzlesDic.ContainsKey(channel))
-                            _useNozzlesDic.Add(channel, new List<int>());
-                        _useNozzlesDic[channel].Add(nozzle);
+                        if (!ngNozzlesByChannel.ContainsKey(channel))
+                            ngNozzlesByChannel.Add(channel, new List<int>());
+                        ngNozzlesByChannel[channel].Add(nozzle);
                     }
 
 
                 }
-                foreach (int cnl in _useNozzlesDic.Keys)
-                    b &= NozzleCompensation(phyHead, cnl, _useNozzlesDic[cnl].ToArray());
+                foreach (int cnl in ngNozzlesByChannel.Keys)
+                    b &= NozzleCompensation(phyHead, cnl, ngNozzlesByChannel[cnl].ToArray());
             }
             return b;
         }
@@ -465,27 +465,27 @@ namespace WPS_DLL
             if (channel - 1 < 0)
                 return b;
 			Dictionary<int, List<int>> nozzleColorDic = new Dictionary<int, List<int>>();
-			foreach (int _num in nozzleNumbers)
+			foreach (int nozzleNumber in nozzleNumbers)
 			{
-                if (_num > 0)
+                if (nozzleNumber > 0)
                 {
                     // Maps a physical nozzle number to a head position; physical numbering runs
                     // the opposite way from position.
-                    int startNozzle = phyHead.location[channel - 1] - (_num - phyHead.numberOfNozzle[channel - 1]) * phyHead.nozzleStep[channel - 1];
+                    int startNozzle = phyHead.location[channel - 1] - (nozzleNumber - phyHead.numberOfNozzle[channel - 1]) * phyHead.nozzleStep[channel - 1];
                     for (int i = 0; i < virtualHeads.Count; i++)
                     {
-                        VirtualHead _head = virtualHeads[i];
+                        VirtualHead head = virtualHeads[i];
 
-                        if (_head.outChannel == channel && _head.Location <= startNozzle && _head.startNozzle >= startNozzle)
+                        if (head.outChannel == channel && head.Location <= startNozzle && head.startNozzle >= startNozzle)
                         {
                             // A bad nozzle on a head with no overlap nozzles cannot be
                             // compensated, so the whole call fails before any mask changes.
-                            if (_head.overlapNzl == 0)
+                            if (head.overlapNzl == 0)
                                 b = false;
-                            if ((startNozzle - _head.Location) % _head.nozzleStep == 0)
+                            if ((startNozzle - head.Location) % head.nozzleStep == 0)
                             {
                                 // Converts the position back to that head's 1-based nozzle number.
-                                int realNum = -((startNozzle - _head.Location) / _head.nozzleStep) + _head.numNozzle;
+                                int realNum = -((startNozzle - head.Location) / head.nozzleStep) + head.numNozzle;
                                 if (!nozzleColorDic.ContainsKey(i))
                                     nozzleColorDic[i] = new List<int>();
                                 nozzleColorDic[i].Add(realNum);

@@ -156,10 +156,10 @@ namespace WPS_DLL
             foreach (string str in xpc.defaultEffectDataTable)
             {
                 string[] items = str.Split(',');
-                string NAME = items[0];
+                string key = items[0];
                 // The name is the first field; the remaining fields are joined back together so
                 // EffectInfo gets the same "name,cr,pf" layout it parses. A repeated name throws.
-                defaultEffectDataTable.Add(NAME, new EffectInfo(String.Join(",", items.Skip(1))));
+                defaultEffectDataTable.Add(key, new EffectInfo(String.Join(",", items.Skip(1))));
 
             }
 
@@ -286,8 +286,8 @@ namespace WPS_DLL
             foreach (EffectImplementData item in passDivCond.effectDataTable)
             {
                 string[] items = item.ToString().Split(',');
-                string NAME = items[0];
-                defaultEffectDataTable.Add(NAME, new EffectInfo(String.Join(",", items.Skip(1))));
+                string key = items[0];
+                defaultEffectDataTable.Add(key, new EffectInfo(String.Join(",", items.Skip(1))));
 
             }
 

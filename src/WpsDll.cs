@@ -644,7 +644,7 @@ namespace WPS_DLL
                                                                                                                                                  // Move ORG Feed 5mm + PM Command Value [SF * 100]
                     int newPaper = (int)((5 + paperFeed1 / 100.0) * moeResolution / 25.4);
                     int revFeed = 1;
-                    int temp = 0;
+                    int jobFeed = 0;
                     bool revf = physicalHead.reverseFeed != 0;
 
                     // With reverse feed, the paper starts at the far end, so the whole image
@@ -653,12 +653,12 @@ namespace WPS_DLL
                     if ((physicalHead.reverseFeed != 0) && (job.orgFileImageSize.Height > 0))
                     {
                         // Add Original file feed amount
-                        temp = Dot2MoeDot(job.orgFileImageSize.Height);
-                        temp += Dot2MoeDot(headBlock.reqTotalLine);
+                        jobFeed = Dot2MoeDot(job.orgFileImageSize.Height);
+                        jobFeed += Dot2MoeDot(headBlock.reqTotalLine);
 
                         // revFeed flips the sign of every later pass feed and of the final feeds.
                         revFeed = -1;
-                        paperFeed -= temp;
+                        paperFeed -= jobFeed;
                     }
                     else if ((physicalHead.reverseFeed != 0) && (job.orgFileImageSize.Height <= 0))
                     {
@@ -995,7 +995,7 @@ namespace WPS_DLL
                     // loop feeds until that line clears blankBand.
                     outBandEnd = passNum + 1;
                     int revFeed = 0;
-                    int temp = 0;
+                    int trailingPass = 0;
                     offsetCR = 0;
 
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + wholePass + "Line)\r");
@@ -1017,8 +1017,8 @@ namespace WPS_DLL
                         {
                             prnData1.Add(NozzleCheckPattern.BitmapToArray(pattern, true));              // Clear
                         }
-                        writePassHeader(fileWriter, wholePass + temp, 0, paperFeed);
-                        writePassHeader(prnWriter, wholePass + temp++, 0, paperFeed);
+                        writePassHeader(fileWriter, wholePass + trailingPass, 0, paperFeed);
+                        writePassHeader(prnWriter, wholePass + trailingPass++, 0, paperFeed);
                         writePlaneData(fileWriter, prnData1);
                         writePlaneData(prnWriter, prnData1);
                         // Trailing blank passes advance a third of a head per pass. For example,
@@ -1030,7 +1030,7 @@ namespace WPS_DLL
                     writeFinalize(fileWriter, paperFeed, revFeed);
                     writeFinalize(prnWriter, paperFeed, revFeed);
 
-                    outLog(LogLevel.Trace, "TotalSend Pass : " + (wholePass + temp) + "\r");
+                    outLog(LogLevel.Trace, "TotalSend Pass : " + (wholePass + trailingPass) + "\r");
                     sw.Stop();
                     exitCode = (int)WpsErrorCode.WPS_ERROR_NONE;
                 }
@@ -1138,20 +1138,20 @@ namespace WPS_DLL
                     int offsetCR = 0;
 
                     StatusReport(ReportStatus.Spool, 0);
-                    Bitmap clear = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 0, nozzleCheckStep, nozzleCheckWidth);
-                    var clearData = NozzleCheckPattern.BitmapToArray(clear);
-                    Bitmap clear1 = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 1, nozzleCheckStep, nozzleCheckWidth);
-                    var clearData1 = NozzleCheckPattern.BitmapToArray(clear1);
-                    Bitmap clear2 = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 2, nozzleCheckStep, nozzleCheckWidth);
-                    var clearData2 = NozzleCheckPattern.BitmapToArray(clear2);
+                    Bitmap basePattern = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 0, nozzleCheckStep, nozzleCheckWidth);
+                    var basePatternData = NozzleCheckPattern.BitmapToArray(basePattern);
+                    Bitmap firstPlanePattern = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 1, nozzleCheckStep, nozzleCheckWidth);
+                    var firstPlaneData = NozzleCheckPattern.BitmapToArray(firstPlanePattern);
+                    Bitmap secondPlanePattern = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 2, nozzleCheckStep, nozzleCheckWidth);
+                    var secondPlaneData = NozzleCheckPattern.BitmapToArray(secondPlanePattern);
 
-                    NozzleCheckPattern.DrawNumber(ref clear1, 0, 0, cond.totalNozzle, nozzleCheckStep, nozzleCheckWidth);
-                    var clearData3 = NozzleCheckPattern.BitmapToArray(clear1);
+                    NozzleCheckPattern.DrawNumber(ref firstPlanePattern, 0, 0, cond.totalNozzle, nozzleCheckStep, nozzleCheckWidth);
+                    var firstPlaneNumberedData = NozzleCheckPattern.BitmapToArray(firstPlanePattern);
 
-                    NozzleCheckPattern.DrawNumber(ref clear2, 0, 0, cond.totalNozzle, nozzleCheckStep, nozzleCheckWidth, 1);
-                    var clearData4 = NozzleCheckPattern.BitmapToArray(clear2);
+                    NozzleCheckPattern.DrawNumber(ref secondPlanePattern, 0, 0, cond.totalNozzle, nozzleCheckStep, nozzleCheckWidth, 1);
+                    var secondPlaneNumberedData = NozzleCheckPattern.BitmapToArray(secondPlanePattern);
 
-                    var clearData5 = NozzleCheckPattern.BitmapToArray(clear1, true);
+                    var blankData = NozzleCheckPattern.BitmapToArray(firstPlanePattern, true);
 
                     paperFeed = NozzleCheckPattern.commentSpace.Height * nozzleResolution / moeResolution;
                     writeOutHeader(fileWriter, pmCommand, new Size(headImageWidth, job.orgFileImageSize.Height), job.bitPerPix.Value, job.inColorMode, NozzleCheckPattern.commentSpace.Height);
@@ -1182,9 +1182,9 @@ namespace WPS_DLL
                                         // the division check limits it to the group that holds
                                         // step.
                                         if ((scanNum % 4 == 0) && ((scanNum / 4) == (step / 4)))
-                                            prnData1.Add(clearData);
+                                            prnData1.Add(basePatternData);
                                         else
-                                            prnData1.Add(clearData5);
+                                            prnData1.Add(blankData);
                                     }
                                     else
                                     {
@@ -1192,15 +1192,15 @@ namespace WPS_DLL
                                         // number labels added on scan 1. The plane after it gets
                                         // the second image.
                                         if (scanNum == step)
-                                            prnData1.Add((colorNum == 1) ? clearData3 : clearData1);
+                                            prnData1.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
                                         else if ((step / 4 == scanNum / 4) && (((step + 1) % 4) == 0) && (((scanNum + 1) % 4) == 2))
-                                            prnData1.Add((colorNum == 1) ? clearData3 : clearData1);
+                                            prnData1.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
                                         else if (scanNum - 1 == step)
-                                            prnData1.Add((colorNum == 1) ? clearData4 : clearData2);
+                                            prnData1.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
                                         else if ((step / 4 == scanNum / 4) && (((step + 1 + 1) % 4) == 0) && ((scanNum + 1) % 4 == 2))
-                                            prnData1.Add((colorNum == 1) ? clearData4 : clearData2);
+                                            prnData1.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
                                         else
-                                            prnData1.Add(clearData5);
+                                            prnData1.Add(blankData);
                                     }
                                 }
                                 // The pass number counts scans within the current pair of planes
@@ -1250,7 +1250,7 @@ namespace WPS_DLL
 
                     outBandEnd = passNum + 1;
                     int revFeed = 0;
-                    int temp = 0;
+                    int trailingPass = 0;
 
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + wholePass + "Line)\r");
 
@@ -1268,10 +1268,10 @@ namespace WPS_DLL
 
                         for (int colorNum = 0; colorNum < job.inColorMode; colorNum++)
                         {
-                            prnData1.Add(NozzleCheckPattern.BitmapToArray(clear, true));                    // Clear
+                            prnData1.Add(NozzleCheckPattern.BitmapToArray(basePattern, true));                    // Clear
                         }
-                        writePassHeader(fileWriter, wholePass + temp, 0, paperFeed);
-                        writePassHeader(prnWriter, wholePass + temp++, 0, paperFeed);
+                        writePassHeader(fileWriter, wholePass + trailingPass, 0, paperFeed);
+                        writePassHeader(prnWriter, wholePass + trailingPass++, 0, paperFeed);
                         writePlaneData(fileWriter, prnData1);
                         writePlaneData(prnWriter, prnData1);
                         paperFeed = (cond.totalNozzle / 3) * (moeResolution / nozzleResolution);
@@ -1281,7 +1281,7 @@ namespace WPS_DLL
                     writeFinalize(fileWriter, paperFeed, revFeed);
                     writeFinalize(prnWriter, paperFeed, revFeed);
 
-                    outLog(LogLevel.Trace, "TotalSend Pass : " + (wholePass + temp) + "\r");
+                    outLog(LogLevel.Trace, "TotalSend Pass : " + (wholePass + trailingPass) + "\r");
                     sw.Stop();
                     exitCode = (int)WpsErrorCode.WPS_ERROR_NONE;
                 }
@@ -1925,16 +1925,16 @@ namespace WPS_DLL
 
                     string[] str = st.Split(new char[] { '(', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                    int l = 0;
-                    int r_x = 0;
-                    int r_y = 0;
+                    int layer = 0;
+                    int offsetX = 0;
+                    int offsetY = 0;
                     if (str.Length == 3)
                     {
-                        if (int.TryParse(str[0], out l) &&
-                            int.TryParse(str[1], out r_x) &&
-                            int.TryParse(str[2], out r_y))
+                        if (int.TryParse(str[0], out layer) &&
+                            int.TryParse(str[1], out offsetX) &&
+                            int.TryParse(str[2], out offsetY))
                         {
-                            layerOffsetSucceeded &= headBlock.SetLayerOffset(l, new Point(r_x, r_y));
+                            layerOffsetSucceeded &= headBlock.SetLayerOffset(layer, new Point(offsetX, offsetY));
                         }
                         else
                         {
@@ -2038,13 +2038,13 @@ namespace WPS_DLL
                 return (int)exitCode;
             }
 
-            string vHead = "";
+            string ngNozzles = "";
             if (arguments.ContainsKey("--ngNozzle") && arguments["--ngNozzle"] != "")
-                vHead = arguments["--ngNozzle"];
+                ngNozzles = arguments["--ngNozzle"];
 
             // Nozzle correction runs before the pipes open, so a failure here returns without
             // touching them.
-            if ((headBlock.NozzleCorrection(physicalHead, vHead)) == false)
+            if ((headBlock.NozzleCorrection(physicalHead, ngNozzles)) == false)
                 return (int)WpsErrorCode.WPS_ERROR_EFFECT;
 
             // Pipe names are read as UTF-16 strings.
@@ -2197,14 +2197,14 @@ namespace WPS_DLL
                             {
                                 devCol = devCol.Replace(";", "");
                                 devCol = devCol.Replace("@CL-", "");
-                                int iswap;
-                                if (devCol.Length > 0 && int.TryParse(devCol, out iswap))
+                                int deviceColorMode;
+                                if (devCol.Length > 0 && int.TryParse(devCol, out deviceColorMode))
                                 {
                                     // Only increase color mode
-                                    if (parameter.colorMode < iswap)
+                                    if (parameter.colorMode < deviceColorMode)
                                     {
-                                        parameter.colorMode = iswap;
-                                        parameter.inColorMode = iswap * (passDivConds.twoMountCtrl ? 2 : 1);
+                                        parameter.colorMode = deviceColorMode;
+                                        parameter.inColorMode = deviceColorMode * (passDivConds.twoMountCtrl ? 2 : 1);
                                     }
                                 }
                             }
@@ -2467,9 +2467,9 @@ namespace WPS_DLL
                             devCol = devCol.Replace("@CL-", "");
                             if (devCol.Length > 0)
                             {
-                                int ires;
-                                if (int.TryParse(devCol, out ires))
-                                    printerColorMode = ires;
+                                int deviceColorMode;
+                                if (int.TryParse(devCol, out deviceColorMode))
+                                    printerColorMode = deviceColorMode;
                                 else
                                     printerColorMode = 4;
                             }
@@ -2491,12 +2491,12 @@ namespace WPS_DLL
                         // multiple of 100, otherwise 8640. An @PX entry of the form "moe,nozzle"
                         // overrides both.
                         moeResolution = (nozzleResolution % 100 == 0) ? 7200 : 8640;
-                        var swap = PickPmCommand(vjDefault, "@PX");
-                        if (swap != "")
+                        var resolutions = PickPmCommand(vjDefault, "@PX");
+                        if (resolutions != "")
                         {
-                            swap = swap.Trim(new char[] { ';' });
-                            swap = swap.Replace("@PX", "");
-                            string[] rh = swap.Split(new char[] { ',' });
+                            resolutions = resolutions.Trim(new char[] { ';' });
+                            resolutions = resolutions.Replace("@PX", "");
+                            string[] rh = resolutions.Split(new char[] { ',' });
                             if (rh.Length > 1)
                             {
                                 moeResolution = int.Parse(rh[0]);
@@ -2838,11 +2838,11 @@ namespace WPS_DLL
             string[] nzls = printer.Replace(";", "").Replace("HS", "").Split(new char[] { ',' });
             if (nzls.Length == 2)
             {
-                int as_nozzles = int.Parse(nzls[0]);
+                int asNozzles = int.Parse(nzls[0]);
                 int resol = int.Parse(nzls[1]);
                 // The answer's nozzle count must equal the first channel's nozzle count, either
                 // with or without the nozzle step applied.
-                if ((phyHead.numberOfNozzle[0] * phyHead.nozzleStep[0] != as_nozzles) && (phyHead.numberOfNozzle[0] != as_nozzles))
+                if ((phyHead.numberOfNozzle[0] * phyHead.nozzleStep[0] != asNozzles) && (phyHead.numberOfNozzle[0] != asNozzles))
                     return WpsErrorCode.WPS_ERROR_PRINTER;
                 // The resolution multiplier is set only when the head resolution is an exact
                 // multiple of the answered one; otherwise it keeps its previous value.
@@ -2859,10 +2859,10 @@ namespace WPS_DLL
                 return WpsErrorCode.WPS_ERROR_PRINTER;
             printer = printer.Replace(";", "");
             printer = printer.Replace("PG", "");
-            ulong iswap;
-            if (ulong.TryParse(printer, out iswap))
+            ulong printWidth;
+            if (ulong.TryParse(printer, out printWidth))
             {
-                head.printWidth = iswap;
+                head.printWidth = printWidth;
             }
             else
             {
