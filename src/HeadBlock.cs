@@ -258,7 +258,7 @@ namespace WPS_DLL
                 // it, so masking always finds a key.
                 if (!printEffects.ContainsKey("ALL" + vh.numNozzle.ToString()))
                 {
-                    var e = new PrintEffect("",vh.numNozzle, 0, 0, job.bitPerPix.GetValueOrDefault(), new System.Drawing.Point(0, 0));
+                    var e = new PrintEffect("",vh.numNozzle, 0, 0, job.bitPerPix.GetValueOrDefault(), new Point(0, 0));
                     printEffects.Add("ALL" + vh.numNozzle.ToString(), e);
                 }
                 for (int j=0; j< vh.effectIndexTable.Count(); j++)
@@ -279,7 +279,7 @@ namespace WPS_DLL
             // A single zero buffer is shared and copied into the bands of every disabled head in
             // CalcPassData.
             zeroData=pool.Rent((int)virtualHeads[0].bandByteWidth);
-            zeroData.Memory.Span.Fill((byte)0);
+            zeroData.Memory.Span.Fill(0);
 
 
             inPlaneShift = new List<KeyValuePair<int, int>>();
@@ -381,10 +381,8 @@ namespace WPS_DLL
         public bool NozzleCorrection(PhysicalHead phyHead, string ngNozzles = "")
         {
             bool b = true;
-            Dictionary<int, Dictionary<int, List<int>>> useNozzlesDic = null;
             if (ngNozzles != "")
             {
-                useNozzlesDic = new Dictionary<int, Dictionary<int, List<int>>>();
                 // The format is "ch-nozzle" items separated by commas. A bare number reuses the
                 // last channel seen, and items before any channel are ignored. A non-numeric token
                 // throws.
@@ -497,7 +495,6 @@ namespace WPS_DLL
 			if (!b)
 				return b;
             var maskedDic = new Dictionary<int, Dictionary<int, List<int>>>();
-            maskedDic.Clear();
 			for (int i = 0; i < virtualHeads.Count; i++)
 			{
 				if (nozzleColorDic.ContainsKey(i))
@@ -537,7 +534,7 @@ namespace WPS_DLL
 					foreach (var k in maskedDic[i])
                     {
                         if (k.Value.Count > 0)
-                            effect.correctNozzle(k.Key, k.Value, (int)this.bitPerPixel);
+                            effect.correctNozzle(k.Key, k.Value, this.bitPerPixel);
                         else
                             b = false;
                     }
@@ -632,9 +629,6 @@ namespace WPS_DLL
                         // advanced the counter.
                         if (vHead.effectIndexTable.Count > 0 && vHead.effectIndexTable[(currentPass-1) % vHead.effectIndexTable.Count()] != "")
                         {
-							var t = raster.Memory;
-							var u = t.Span;
-							var aa = u[30];
 							BitShuffle.ByteArrayAnd(raster.Memory.Span, bandManager.onePassSize / 8,
                                 printEffects[vHead.effectIndexTable[(currentPass-1) % vHead.effectIndexTable.Count()]].maskData[j].AsSpan(), 
                                 printEffects[vHead.effectIndexTable[(currentPass - 1) % vHead.effectIndexTable.Count()]].maskData[j].Length / 8,
@@ -646,9 +640,7 @@ namespace WPS_DLL
 
 
 						{
-							var tt = raster.Memory;
-							var uu = tt.Span;
-							uu.CopyTo(virtualHeads[i].bandData[j].Memory.Span); //plane
+							raster.Memory.Span.CopyTo(virtualHeads[i].bandData[j].Memory.Span); //plane
 						}
 					}
 

@@ -386,8 +386,8 @@ namespace WPS_DLL
                 }
                 // The digits between ESC*r- and U are parsed as the color mode; -1 means it was
                 // not found.
-                byte[] sColorMode = new byte[orgEnd - orgStart - (((String)"" + (char)27 + "*r-").Length)];
-                Array.Copy(orgFileHeader, orgStart + (((String)"" + (char)27 + "*r-").Length), sColorMode, 0, orgEnd - orgStart - (((String)"" + (char)27 + "*r-").Length));
+                byte[] sColorMode = new byte[orgEnd - orgStart - ("" + (char)27 + "*r-").Length];
+                Array.Copy(orgFileHeader, orgStart + ("" + (char)27 + "*r-").Length, sColorMode, 0, orgEnd - orgStart - ("" + (char)27 + "*r-").Length);
                 inColorMode = colorMode = int.Parse(Encoding.ASCII.GetString(sColorMode));
                 break;
             }

@@ -112,8 +112,8 @@ namespace WPS_DLL
         public static UInt16 Reverse(UInt16 value)
         {
             // Example: 0x1234 gives sb1 = 0x3400 and sb2 = 0x0012, so the result is 0x3412.
-            UInt16 sb1 = (UInt16)((UInt16)(value & Mask0) << 8);
-            UInt16 sb2 = (UInt16)((UInt16)(value >> 8) & Mask0);
+            UInt16 sb1 = (UInt16)((value & Mask0) << 8);
+            UInt16 sb2 = (UInt16)((value >> 8) & Mask0);
             return (UInt16)(sb1 | sb2);
         }
         /// <summary>
@@ -130,7 +130,7 @@ namespace WPS_DLL
             UInt32 sb2 = (value & Mask1) << 8;
             UInt32 sb3 = (value & Mask2) >> 8;
             UInt32 sb4 = (value & Mask3) >> 24;
-            return (UInt32)(sb1 | sb2 | sb3 | sb4);
+            return sb1 | sb2 | sb3 | sb4;
         }
         /// <summary>
         /// Converts the specified 64-bit unsiginedinteger, from big endian byte order to little endian byte order, or vice versa.
@@ -149,7 +149,7 @@ namespace WPS_DLL
             UInt64 sb6 = (value & Mask5) >> 24;
             UInt64 sb7 = (value & Mask6) >> 40;
             UInt64 sb8 = (value & Mask7) >> 56;
-            return (UInt64)(sb1 | sb2 | sb3 | sb4 | sb5 | sb6 | sb7 | sb8);
+            return sb1 | sb2 | sb3 | sb4 | sb5 | sb6 | sb7 | sb8;
         }
 
         /// <summary>
@@ -158,8 +158,7 @@ namespace WPS_DLL
         public static UInt64 GetBigEndianUInt64(ReadOnlySpan<byte> src, int index)
         {
             var u = new UInt64Union(src.Slice(index));
-            var x = u.ULong;
-            return x;
+            return u.ULong;
         }
         /// <summary>
         /// Gives the same result as GetBigEndianUInt64, but reads the raw 8 bytes through a pointer

@@ -136,11 +136,9 @@ namespace WPS_DLL
 
             //バーチャルヘッド情報
             virtualHeadTable = new List<VirtualHeadInfo>();
-            int vhi = 0;
             foreach (var vh in xpc.virtualHeads)
             {
                 virtualHeadTable.Add(new VirtualHeadInfo(vh));//追加
-                vhi++;
             }
             //レイヤテーブル
             layerVhTable = new int[xpc.layerVhTable.Count()][];
@@ -245,7 +243,6 @@ namespace WPS_DLL
 
             //バーチャルヘッド情報
             virtualHeadTable = new List<VirtualHeadInfo>();
-            int vhi = 0;
             var virtualHeadInfo = new XmlVirtualHead();
             // Usable nozzles exclude the NG nozzles at both ends, e.g. 320 total minus 8 bottom
             // minus 8 top gives 304.
@@ -261,7 +258,6 @@ namespace WPS_DLL
             {
                 virtualHeadInfo.xmlEffectIndexTable = String.Join(",", passDivCond.effectIndexTable2[physNo]);
                 virtualHeadTable.Add(new VirtualHeadInfo(virtualHeadInfo));//追加
-                vhi++;
             }
             if (numVirtualHead > 4)
             {
@@ -272,14 +268,12 @@ namespace WPS_DLL
                 {
                     virtualHeadInfo.xmlEffectIndexTable = String.Join(",", passDivCond.effectIndexTable2[physNo]);
                     virtualHeadTable.Add(new VirtualHeadInfo(virtualHeadInfo));//追加
-                    vhi++;
                 }
             }
 
             //レイヤテーブル
             layerVhTable = new int[1][];
             layerVhTable[0] = new int[0];
-            int layerIndex = 0;
 
             //エフェクト情報テーブル
             defaultEffectDataTable = new Dictionary<string, EffectInfo>();

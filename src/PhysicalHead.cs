@@ -174,7 +174,6 @@ namespace WPS_DLL
                             loc = numberOfNozzle[vh.outChannel-1] * nozzleStep[vh.outChannel-1] - loc ;
                             int bandLine = vh.GetStartLine(headBlockBase, passPf); 
 
-                            int headLine = headStart;
                             for (int i = 0; i < vh.numNozzle; i++)
                             {
                                 // Virtual nozzle i lands at its line scaled by the ratio of
@@ -182,9 +181,6 @@ namespace WPS_DLL
                                 // nozzle are dropped.
                                 int nozzle = GetNozzleFromLine(vh.outChannel, bandLine + i * passPf * vh.nozzleStep / nozzleStep[vh.outChannel-1], passPf);
 
-                                if (vh.outChannel < 5 && i != 0 && i != vh.numNozzle - 1)
-                                {
-                                }
                                 if (nozzle > 0)
                                     nozzleData[vh.outChannel-1][nozzle - 1] = vh.bandData[i];
 
@@ -235,7 +231,6 @@ namespace WPS_DLL
                         loc = numberOfNozzle[vh.outChannel - 1] * nozzleStep[vh.outChannel - 1] - loc;
                         int bandLine = vh.GetStartLine(headBlockBase, passPf);
 
-                        int headLine = headStart;
                         for (int i = 0; i < vh.numNozzle; i++)
                         {
                             // Unlike ArrangeVirtualHead, lines advance by one pass per nozzle with
@@ -277,7 +272,7 @@ namespace WPS_DLL
                     int mod = feedDot % passPf;
                     // Rounds the remaining lines down to whole passes, then adds the sub-pass part
                     // of the feed. For example remain 10, passPf 4, feedDot 6 gives 8 + 2 = 10.
-                    int ceilRemain = ((int)(remain / passPf)) * passPf;
+                    int ceilRemain = (remain / passPf) * passPf;
 
                     ret = ceilRemain + mod;
 
@@ -426,11 +421,11 @@ namespace WPS_DLL
             numberOfNozzle = new List<int>();
             // Each list holds one value per channel; their lengths are not checked against
             // numberOfChannel.
-            numberOfNozzle.AddRange(Array.ConvertAll(condition.numChannelNozzle.Split(','), new Converter<string, int>(Int32.Parse)));
+            numberOfNozzle.AddRange(Array.ConvertAll(condition.numChannelNozzle.Split(','), Int32.Parse));
             location = new List<int>();
-            location.AddRange(Array.ConvertAll(condition.location.Split(','), new Converter<string, int>(Int32.Parse)));
+            location.AddRange(Array.ConvertAll(condition.location.Split(','), Int32.Parse));
             nozzleStep = new List<int>();
-            nozzleStep.AddRange(Array.ConvertAll(condition.nozzleStep.Split(','), new Converter<string, int>(Int32.Parse)));
+            nozzleStep.AddRange(Array.ConvertAll(condition.nozzleStep.Split(','), Int32.Parse));
         }
     }
 }

@@ -315,7 +315,7 @@ namespace WPS_DLL
                 bufferedData = 0;
                 // The task is not kept or awaited; a failed write is kept in WriteError.
                 var tokenSource = _processCancellationTokenSource;
-                var task = Task.Run(() => this.Process(tokenSource), tokenSource.Token);
+                Task.Run(() => this.Process(tokenSource), tokenSource.Token);
             }
         }
         /// <summary>

@@ -404,12 +404,11 @@ namespace WPS_DLL
                     // The byte count is the text between "\x1b*b" and the final V. For example,
                     // "\x1b*b128V" gives 128.
                     int byteSize = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
-                    byte[] newData1 = new byte[byteSize];
-                    newData1 = br.ReadBytes(newData1.Length);
+                    byte[] newData1 = br.ReadBytes(byteSize);
                     Array.Clear(newData, 0, newData.Length);
                     // Rows longer than the output band are cut, and shorter ones are padded to the
                     // band width, so every forwarded row has exactly pathBandBit / 8 bytes.
-                    System.Array.Copy(newData1, newData, Math.Min(byteSize, newData.Length));
+                    Array.Copy(newData1, newData, Math.Min(byteSize, newData.Length));
                     wcmd = String.Format("\x1b*b{0}V", newData.Length);
                     outWriter.AddData(Encoding.ASCII.GetBytes(wcmd));
                     // A copy is queued because newData is reused for the next row.
@@ -640,7 +639,7 @@ namespace WPS_DLL
                     // data is read.
                     passComplete = headBlock.ProceedPass(out passNum, out offsetCR, out headOffset);
 
-                    int paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, (int)passNum, (int)rtlFile.currentBandTop));         // Initial Paper Feed amount = Nozzle_Height - Head_Offset
+                    int paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passNum, rtlFile.currentBandTop));         // Initial Paper Feed amount = Nozzle_Height - Head_Offset
                                                                                                                                                  // Move ORG Feed 5mm + PM Command Value [SF * 100]
                     int newPaper = (int)((5 + paperFeed1 / 100.0) * moeResolution / 25.4);
                     int revFeed = 1;
@@ -747,11 +746,11 @@ namespace WPS_DLL
                             physicalHead.ArrangeVirtualHead(headBlock.baseLine, headBlock.virtualHeads, true);
                         }
                         passComplete = headBlock.ProceedPass(out passNum, out offsetCR, out headOffset);
-                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, (int)passNum, (int)rtlFileHandler.currentBandTop));
+                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passNum, rtlFileHandler.currentBandTop));
                         // More input is read only when the head's top line passes the current band
                         // top.
                         if (headBlock.topLine > rtlFileHandler.currentBandTop)
-                            rtlFileHandler.GetNewLines2((int)headBlock.topLine);
+                            rtlFileHandler.GetNewLines2(headBlock.topLine);
                     }
                     outLog(LogLevel.Trace, "Recieve complete ( " + (rtlFileHandler.currentBandTop + 1) + "Line)\r");
 
@@ -777,7 +776,7 @@ namespace WPS_DLL
                         QuePlaneData(outWriter, headData, (int)physicalHead.bandByteSize, Math.Min(physicalHead.numberOfChannel, printerColorMode), revf);
 
                         headBlock.ProceedPass(out passNum, out offsetCR, out headOffset);
-                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, (int)passNum, (int)rtlFileHandler.currentBandTop));
+                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passNum, rtlFileHandler.currentBandTop));
                     }
 
                     // 5 mm of end feed in feed units. For example, at 7200 this gives 1417.
@@ -1365,8 +1364,7 @@ namespace WPS_DLL
                         continue;
                     }
                     int byteSize = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
-                    byte[] newData1 = new byte[byteSize];
-                    newData1 = br.ReadBytes(newData1.Length);
+                    byte[] newData1 = br.ReadBytes(byteSize);
                     Array.Copy(newData1, newData, Math.Min(byteSize, (int)parameter.BandByteWidth));
                     wcmd = String.Format("\x1b*b{0}V", parameter.BandByteWidth);
                     outWriter.Write(Encoding.ASCII.GetBytes(wcmd));
@@ -1675,7 +1673,7 @@ namespace WPS_DLL
                 Socket client = (Socket)ar.AsyncState;
 
                 // Complete sending the data to the remote device.  
-                int bytesSent = client.EndSend(ar);
+                client.EndSend(ar);
 
                 // Signal that all bytes have been sent.  
                 sendDone.Set();
@@ -1839,7 +1837,7 @@ namespace WPS_DLL
             // state). Otherwise the raw value -3 is returned.
             if (stateTrans != WpsStatusCode.WPS_STATUS_PMCOM)
             {
-                return (int)-3;
+                return -3;
             }
             WpsErrorCode exitCode = WpsErrorCode.WPS_ERROR_NONE;
 
