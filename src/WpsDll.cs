@@ -523,10 +523,8 @@ namespace WPS_DLL
         /// </summary>
         private static string AddCommandEnd(string pmCommand, string addCommand)
         {
-            string res = pmCommand;
             int pos = pmCommand.IndexOf("*FF");
-            res = pmCommand.Insert(pos, addCommand);
-            return res;
+            return pmCommand.Insert(pos, addCommand);
         }
 
         private static int Dot2MoeDot(int printDot)
@@ -534,8 +532,7 @@ namespace WPS_DLL
             // Converts printed dots into feed units. The factor is computed with integer division
             // first. For example, moe 7200, nozzle 600 and passPf 2 give 7200 / 600 / 2 = 6 units
             // per dot; a non-integer ratio is truncated.
-            int res = printDot * (moeResolution / nozzleResolution / passRearrangementCondition.passPf);
-            return res;
+            return printDot * (moeResolution / nozzleResolution / passRearrangementCondition.passPf);
         }
 
         // Function for output PRN data
@@ -631,15 +628,14 @@ namespace WPS_DLL
                     int wholePass = headBlock.EstimateWholePass(job.orgFileImageSize.Height);
                     bool passComplete = false;
 
-                    int passNum = 0;
-                    int offsetCR = 0;
-                    int headOffset = 0;
+                    int passFeed = 0;
+                    int processTop = 0;
+                    int processBottom = 0;
 
-                    // The first ProceedPass fixes the first pass number and CR offset before any
-                    // data is read.
-                    passComplete = headBlock.ProceedPass(out passNum, out offsetCR, out headOffset);
+                    // The first ProceedPass gives the first feed before any data is read.
+                    passComplete = headBlock.ProceedPass(out passFeed, out processTop, out processBottom);
 
-                    int paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passNum, rtlFile.currentBandTop));         // Initial Paper Feed amount = Nozzle_Height - Head_Offset
+                    int paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passFeed, rtlFileHandler.currentBandTop));         // Initial Paper Feed amount = Nozzle_Height - Head_Offset
                                                                                                                                                  // Move ORG Feed 5mm + PM Command Value [SF * 100]
                     int newPaper = (int)((5 + paperFeed1 / 100.0) * moeResolution / 25.4);
                     int revFeed = 1;
@@ -687,7 +683,7 @@ namespace WPS_DLL
                             StatusReport(ReportStatus.Progress, -1);
 
                         if (showProgress) Console.Write((headBlock.currentPass).ToString() + "/" + wholePass.ToString() + "\r");
-                        StatusReport(ReportStatus.Spool, offsetCR);
+                        StatusReport(ReportStatus.Spool, processTop);
                         // Cancellation is checked once per pass, so a terminate request takes
                         // effect at the next pass boundary.
                         if (cancelTransform)
@@ -745,8 +741,8 @@ namespace WPS_DLL
                             // next ProceedPass.
                             physicalHead.ArrangeVirtualHead(headBlock.baseLine, headBlock.virtualHeads, true);
                         }
-                        passComplete = headBlock.ProceedPass(out passNum, out offsetCR, out headOffset);
-                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passNum, rtlFileHandler.currentBandTop));
+                        passComplete = headBlock.ProceedPass(out passFeed, out processTop, out processBottom);
+                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passFeed, rtlFileHandler.currentBandTop));
                         // More input is read only when the head's top line passes the current band
                         // top.
                         if (headBlock.topLine > rtlFileHandler.currentBandTop)
@@ -775,8 +771,8 @@ namespace WPS_DLL
                         QuePassHeader(outWriter, headBlock.currentPass, headBlock.currentPassCrOffset, (paperFeed + headFeedQuant * onePassAddFlag) * revFeed);
                         QuePlaneData(outWriter, headData, (int)physicalHead.bandByteSize, Math.Min(physicalHead.numberOfChannel, printerColorMode), revf);
 
-                        headBlock.ProceedPass(out passNum, out offsetCR, out headOffset);
-                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passNum, rtlFileHandler.currentBandTop));
+                        headBlock.ProceedPass(out passFeed, out processTop, out processBottom);
+                        paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passFeed, rtlFileHandler.currentBandTop));
                     }
 
                     // 5 mm of end feed in feed units. For example, at 7200 this gives 1417.
@@ -2308,7 +2304,6 @@ namespace WPS_DLL
             List<string> allOptions = new List<string>(){ "--model", "--settings-file", "--progress-lines", Abort, "--ngNozzle",
                                         OutFile, "--onePass", PmAns, "--planeSelection", "--layerSelection", "--layerOffset", "--edgeProcess"};
 
-            commandOptions.Clear();
             // SET Options
             for (int i = 0; i < args.Length; i++)
             {
