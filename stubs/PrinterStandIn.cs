@@ -50,8 +50,9 @@ namespace PrinterStub
             {
                 // The listener was stopped.
             }
-            catch (ObjectDisposedException)
+            catch (InvalidOperationException)
             {
+                // Stopped between two connections (ObjectDisposedException is one too).
             }
         }
 
