@@ -106,8 +106,8 @@ namespace WPS_DLL
                 }
                 // Only the single digit after the first comma is read. dotSize keeps that digit,
                 // while bitPerPix is capped at 1 for values above 2.
-                char sResolution = Convert.ToChar(orgFileHeader[orgEnd + 1]);
-                bitPerPix = int.Parse(sResolution.ToString());
+                char sBitPerPix = Convert.ToChar(orgFileHeader[orgEnd + 1]);
+                bitPerPix = int.Parse(sBitPerPix.ToString());
                 dotSize = bitPerPix;
                 if (bitPerPix > 2)
                 {

@@ -587,7 +587,7 @@ namespace WPS_DLL
                 blankBand = int.Parse(blank) * (nozzleResolution * passRearrangementCondition.passPf) / moeResolution;
             }
 
-            int paperFeed1 = 0;
+            int startFeed = 0;
             string ssf = PickPmCommand(pmAns, "*SF");
             if (ssf != "")
             {
@@ -595,7 +595,7 @@ namespace WPS_DLL
                 ssf = ssf.Replace("*SF", "");
                 // The *SF value from the printer answer is read in hundredths of a millimetre; it
                 // is used in the initial feed below.
-                paperFeed1 = int.Parse(ssf);
+                startFeed = int.Parse(ssf);
             }
 
             // calculate wide head feed amount
@@ -637,7 +637,7 @@ namespace WPS_DLL
 
                     int paperFeed = Dot2MoeDot(physicalHead.ProceedPass(headBlock.baseLine, passFeed, rtlFileHandler.currentBandTop));         // Initial Paper Feed amount = Nozzle_Height - Head_Offset
                                                                                                                                                  // Move ORG Feed 5mm + PM Command Value [SF * 100]
-                    int newPaper = (int)((5 + paperFeed1 / 100.0) * moeResolution / 25.4);
+                    int newPaper = (int)((5 + startFeed / 100.0) * moeResolution / 25.4);
                     int revFeed = 1;
                     int jobFeed = 0;
                     bool revf = physicalHead.reverseFeed != 0;
@@ -707,19 +707,19 @@ namespace WPS_DLL
                         // sets of every count still above zero until all reach zero.
                         if (job.printCount.Count == 4)
                         {
-                            var pcrs = new List<int>();
-                            var pcnts = job.printCount.Skip(1).ToArray();
+                            var repeatPlanes = new List<int>();
+                            var printCounts = job.printCount.Skip(1).ToArray();
                             bool end;
                             do
                             {
-                                pcrs.Clear();
+                                repeatPlanes.Clear();
                                 end = true;
-                                for (int pcr = 0; pcr < pcnts.Length; pcr++)
+                                for (int pcr = 0; pcr < printCounts.Length; pcr++)
                                 {
-                                    pcnts[pcr]--;
-                                    if (pcnts[pcr] > 0)
+                                    printCounts[pcr]--;
+                                    if (printCounts[pcr] > 0)
                                     {
-                                        pcrs.AddRange(headBlock.passCond.printCountTable[pcr]);
+                                        repeatPlanes.AddRange(headBlock.passCond.printCountTable[pcr]);
                                         // end stays true only when every remaining count has
                                         // reached zero in this round.
                                         end &= false;
@@ -729,7 +729,7 @@ namespace WPS_DLL
                                 }
                                 if (!end)
                                 {
-                                    physicalHead.RepeatCurrentBand(headBlock.baseLine, pcrs, headBlock.virtualHeads);
+                                    physicalHead.RepeatCurrentBand(headBlock.baseLine, repeatPlanes, headBlock.virtualHeads);
                                     headData = physicalHead.nozzleData;
                                     // Repeated bands use a zero feed so the paper stays in place.
                                     QuePassHeader(outWriter, headBlock.currentPass, headBlock.currentPassCrOffset, 0);
@@ -936,15 +936,15 @@ namespace WPS_DLL
                         if (cancelTransform)
                             throw new TaskCanceledException();
 
-                        var prnData1 = new List<List<byte[]>>();
+                        var planeData = new List<List<byte[]>>();
                         for (int colorNum = 0; colorNum < job.inColorMode; colorNum++)
                         {
                             // Scan 0 sends the pattern for the first plane and blank planes for
                             // the others (BitmapToArray with true).
                             if (scanNum == 0 && colorNum == 0)
-                                prnData1.Add(NozzleCheckPattern.BitmapToArray(pattern));
+                                planeData.Add(NozzleCheckPattern.BitmapToArray(pattern));
                             else if (scanNum == 0)
-                                prnData1.Add(NozzleCheckPattern.BitmapToArray(pattern, true));
+                                planeData.Add(NozzleCheckPattern.BitmapToArray(pattern, true));
                             else
                             {
                                 pattern = NozzleCheckPattern.MakeImage(cond.totalNozzle, job.inColorMode.Value, colorNum + 1, nozzleCheckStep, nozzleCheckWidth);
@@ -952,13 +952,13 @@ namespace WPS_DLL
                                 // lines, offset by one row, drawn onto the same image.
                                 if ((colorNum + 1) % 4 == 2)
                                     NozzleCheckPattern.DrawOnePlane(ref pattern, -1, 0, cond.totalNozzle, job.inColorMode.Value, colorNum / 4 * 4 + 3, nozzleCheckStep, nozzleCheckWidth);
-                                prnData1.Add(NozzleCheckPattern.BitmapToArray(pattern));
+                                planeData.Add(NozzleCheckPattern.BitmapToArray(pattern));
                             }
                         }
                         writePassHeader(fileWriter, scanNum, 0, paperFeed);
                         writePassHeader(prnWriter, scanNum, 0, paperFeed + headFeedQuant * onePassAddFlag);
-                        writePlaneData(fileWriter, prnData1);
-                        writePlaneData(prnWriter, prnData1);
+                        writePlaneData(fileWriter, planeData);
+                        writePlaneData(prnWriter, planeData);
 
                         // After the first scan, the paper moves by the height of the number
                         // labels; later scans move by the check interval, and by the head offset
@@ -1005,17 +1005,17 @@ namespace WPS_DLL
                         // Accumulates the reverse of every trailing feed, and this is sent as the
                         // final back feed.
                         revFeed -= paperFeed;
-                        var prnData1 = new List<List<byte[]>>();
+                        var planeData = new List<List<byte[]>>();
 
                         // With two-mount heads, twice as many blank planes are sent.
                         for (int colorNum = 0; colorNum < job.inColorMode * (cond.twoMountCtrl ? 2 : 1); colorNum++)
                         {
-                            prnData1.Add(NozzleCheckPattern.BitmapToArray(pattern, true));              // Clear
+                            planeData.Add(NozzleCheckPattern.BitmapToArray(pattern, true));              // Clear
                         }
                         writePassHeader(fileWriter, wholePass + trailingPass, 0, paperFeed);
                         writePassHeader(prnWriter, wholePass + trailingPass++, 0, paperFeed);
-                        writePlaneData(fileWriter, prnData1);
-                        writePlaneData(prnWriter, prnData1);
+                        writePlaneData(fileWriter, planeData);
+                        writePlaneData(prnWriter, planeData);
                         // Trailing blank passes advance a third of a head per pass. For example,
                         // 320 nozzles give 106 lines per pass.
                         paperFeed = (cond.totalNozzle / 3) * (moeResolution / nozzleResolution);
@@ -1166,7 +1166,7 @@ namespace WPS_DLL
                                 throw new TaskCanceledException();
 
                             {
-                                var prnData1 = new List<List<byte[]>>();
+                                var planeData = new List<List<byte[]>>();
                                 for (int scanNum = 0; scanNum < job.inColorMode; scanNum++)
                                 {
                                     // Scan 0 of each pair sends the base pattern only to the first
@@ -1177,9 +1177,9 @@ namespace WPS_DLL
                                         // the division check limits it to the group that holds
                                         // step.
                                         if ((scanNum % 4 == 0) && ((scanNum / 4) == (step / 4)))
-                                            prnData1.Add(basePatternData);
+                                            planeData.Add(basePatternData);
                                         else
-                                            prnData1.Add(blankData);
+                                            planeData.Add(blankData);
                                     }
                                     else
                                     {
@@ -1187,15 +1187,15 @@ namespace WPS_DLL
                                         // number labels added on scan 1. The plane after it gets
                                         // the second image.
                                         if (scanNum == step)
-                                            prnData1.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
+                                            planeData.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
                                         else if ((step / 4 == scanNum / 4) && (((step + 1) % 4) == 0) && (((scanNum + 1) % 4) == 2))
-                                            prnData1.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
+                                            planeData.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
                                         else if (scanNum - 1 == step)
-                                            prnData1.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
+                                            planeData.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
                                         else if ((step / 4 == scanNum / 4) && (((step + 1 + 1) % 4) == 0) && ((scanNum + 1) % 4 == 2))
-                                            prnData1.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
+                                            planeData.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
                                         else
-                                            prnData1.Add(blankData);
+                                            planeData.Add(blankData);
                                     }
                                 }
                                 // The pass number counts scans within the current pair of planes
@@ -1203,8 +1203,8 @@ namespace WPS_DLL
                                 // 14.
                                 writePassHeader(fileWriter, colorNum + step * nozzleCheckRuns / 2, 0, paperFeed);
                                 writePassHeader(prnWriter, colorNum + step * nozzleCheckRuns / 2, 0, paperFeed + headFeedQuant * onePassAddFlag);
-                                writePlaneData(fileWriter, prnData1);
-                                writePlaneData(prnWriter, prnData1);
+                                writePlaneData(fileWriter, planeData);
+                                writePlaneData(prnWriter, planeData);
                             }
 
                             // The last scan of a pair leaves room for the comment area before the
@@ -1259,16 +1259,16 @@ namespace WPS_DLL
                         if (cancelTransform) throw new TaskCanceledException();
 
                         revFeed -= paperFeed;
-                        var prnData1 = new List<List<byte[]>>();
+                        var planeData = new List<List<byte[]>>();
 
                         for (int colorNum = 0; colorNum < job.inColorMode; colorNum++)
                         {
-                            prnData1.Add(NozzleCheckPattern.BitmapToArray(basePattern, true));                    // Clear
+                            planeData.Add(NozzleCheckPattern.BitmapToArray(basePattern, true));                    // Clear
                         }
                         writePassHeader(fileWriter, wholePass + trailingPass, 0, paperFeed);
                         writePassHeader(prnWriter, wholePass + trailingPass++, 0, paperFeed);
-                        writePlaneData(fileWriter, prnData1);
-                        writePlaneData(prnWriter, prnData1);
+                        writePlaneData(fileWriter, planeData);
+                        writePlaneData(prnWriter, planeData);
                         paperFeed = (cond.totalNozzle / 3) * (moeResolution / nozzleResolution);
                         offsetCR += (cond.totalNozzle / 3);
                         passNum += (cond.totalNozzle / 3);
@@ -2539,26 +2539,26 @@ namespace WPS_DLL
                                 // over the *FN in the result, byte for byte, but only when both
                                 // values have the same length up to ';'. Otherwise the result is
                                 // left as built.
-                                int sKnum = ByteSearch(orgFileHeader, Encoding.ASCII.GetBytes(findCommand));
-                                int dKnum = ByteSearch(strBytes, Encoding.ASCII.GetBytes(findCommand));
+                                int srcStart = ByteSearch(orgFileHeader, Encoding.ASCII.GetBytes(findCommand));
+                                int destStart = ByteSearch(strBytes, Encoding.ASCII.GetBytes(findCommand));
                                 // The loop body runs at most once; break ends it after one copy or
                                 // on a mismatch.
-                                while (sKnum >= 0)
+                                while (srcStart >= 0)
                                 {
                                     findCommand = ";";
-                                    int sVnum = ByteSearch(orgFileHeader, Encoding.ASCII.GetBytes(findCommand), sKnum);
-                                    int dVnum = ByteSearch(strBytes, Encoding.ASCII.GetBytes(findCommand), dKnum);
-                                    if (sVnum < 0 || dVnum < 0)
+                                    int srcEnd = ByteSearch(orgFileHeader, Encoding.ASCII.GetBytes(findCommand), srcStart);
+                                    int destEnd = ByteSearch(strBytes, Encoding.ASCII.GetBytes(findCommand), destStart);
+                                    if (srcEnd < 0 || destEnd < 0)
                                     {
-                                        sKnum = -1;
+                                        srcStart = -1;
                                         break;
                                     }
-                                    if (sVnum - sKnum != dVnum - dKnum)
+                                    if (srcEnd - srcStart != destEnd - destStart)
                                     {
-                                        sKnum = -1;
+                                        srcStart = -1;
                                         break;
                                     }
-                                    Array.Copy(orgFileHeader, sKnum, strBytes, dKnum, sVnum - sKnum);
+                                    Array.Copy(orgFileHeader, srcStart, strBytes, destStart, srcEnd - srcStart);
                                     break;
                                 }
 
