@@ -115,9 +115,9 @@ namespace WPS_DLL
             // channel offset scaled to pass feed and by the span of the remaining nozzles.
             int topline = baseLine - location * passPf / nozzleStep[outChannel - 1] - (numberOfNozzle[outChannel-1]-1)*passPf;
             int diffLine = line - topline;
-            // Only lines on the channel's nozzle grid map to a nozzle; lines above the top nozzle
-            // or between grid steps return -1.
-            if (diffLine >= 0 && diffLine % nozzleStep[outChannel - 1] == 0)
+            // Only lines on the channel's nozzle grid, one nozzle every passPf lines, map to a
+            // nozzle; lines above the top nozzle or between grid steps return -1.
+            if (diffLine >= 0 && diffLine % passPf == 0)
             {
                 // Nozzle numbers are 1-based; a result past the channel's nozzle count is treated
                 // as no nozzle.
