@@ -1676,6 +1676,8 @@ namespace WPS_DLL
             }
             catch (Exception)
             {
+                // A failed send also releases the waiting caller.
+                sendDone.Set();
             }
         }
         private static void SendFileCallback(IAsyncResult ar)
