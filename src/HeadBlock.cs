@@ -209,7 +209,6 @@ namespace WPS_DLL
             virtualHeads = new List<VirtualHead>();
 
             int i = 0;
-            List<int> nozzleStep = new List<int>(physicalHead.numberOfChannel);
             foreach (var vh in passCondition.virtualHeadTable)
             {
                 int outChannel = passCond.v2p[i]; //物理ヘッド

@@ -171,16 +171,16 @@ namespace WPS_DLL
             {
                 // Loads the bytes in host order. The masks below then mirror them exactly as
                 // Reverse(UInt64) does.
-                Int64 value = *(Int64*)p;
+                UInt64 value = *(UInt64*)p;
 
-                UInt64 byte7 = (UInt64)value;
-                UInt64 byte6 = (UInt64)value;
-                UInt64 byte5 = (UInt64)value;
-                UInt64 byte4 = (UInt64)value;
-                UInt64 byte3 = (UInt64)value;
-                UInt64 byte2 = (UInt64)value;
-                UInt64 byte1 = (UInt64)value;
-                UInt64 byte0 = (UInt64)value;
+                UInt64 byte7 = value;
+                UInt64 byte6 = value;
+                UInt64 byte5 = value;
+                UInt64 byte4 = value;
+                UInt64 byte3 = value;
+                UInt64 byte2 = value;
+                UInt64 byte1 = value;
+                UInt64 byte0 = value;
 
                 byte7 = (byte7 & Mask0) << (7 * 8);
                 byte6 = (byte6 & Mask1) << (5 * 8);

@@ -201,8 +201,6 @@ namespace WPS_DLL
             int dif = prevBaseDiff;
             if (dif % passPf == 0)
             {
-                prevBaseDiff = dif;
-
                 dif = dif / passPf;
                 for (int iCh = 0; iCh < numberOfChannel; iCh++)
                 {

@@ -169,7 +169,6 @@ namespace WPS_DLL
             {
                 if (!(_queue.IsCompleted))
                 {
-                    bool adding = _queue.IsAddingCompleted;
                     if (_queue?.Count > 0)
                     {
                         do

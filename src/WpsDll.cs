@@ -2679,7 +2679,7 @@ namespace WPS_DLL
                             // Band bytes per CR pass, rounded up and then padded to a multiple of
                             // 8. For example, 1000 bytes over 2 passes gives 500, padded to 504;
                             // 1001 bytes gives 501, padded to 504.
-                            var arrayLength = (((ulong)job.BandByteWidth + (ulong)passCond.passCr - 1) / (ulong)passCond.passCr + 7) / 8 * 8;
+                            var arrayLength = ((job.BandByteWidth + (ulong)passCond.passCr - 1) / (ulong)passCond.passCr + 7) / 8 * 8;
                             physicalHead = new PhysicalHead(xmlSaveInfo.physHeads[passCond.physHeadIndex], passCond.passPf, arrayLength);
                             // A nozzle count of 0 means "use the head's base count", on both the
                             // requested and the configured side.
@@ -2724,7 +2724,7 @@ namespace WPS_DLL
                                 xmlPhyHead.nozzleStep += ",1";
                                 xmlPhyHead.location += string.Format(",{0}", passDivCond.headPfOffset[passDivCond.headPfOffset.Count() - 1]);
                             }
-                            var arrayLength = (((ulong)job.BandByteWidth + (ulong)passCond.passCr - 1) / (ulong)passCond.passCr + 7) / 8 * 8;
+                            var arrayLength = ((job.BandByteWidth + (ulong)passCond.passCr - 1) / (ulong)passCond.passCr + 7) / 8 * 8;
                             physicalHead = new PhysicalHead(xmlPhyHead,
                                 passCond.passPf,
                                 arrayLength);
