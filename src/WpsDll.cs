@@ -1155,11 +1155,11 @@ namespace WPS_DLL
                     paperFeed = 0;
                     // Planes are handled in pairs: step moves by 2, and each step draws 11 scans.
                     for (int step = 0; step < job.inColorMode && (passComplete == false); step += 2)
-                        for (int colorNum = 0; colorNum < nozzleCheckRuns && (passComplete == false); colorNum++)
+                        for (int scanNum = 0; scanNum < nozzleCheckRuns && (passComplete == false); scanNum++)
                         {
-                            if (showProgress) Console.Write((step * nozzleCheckRuns + colorNum + 1).ToString() + "/" + wholePass.ToString() + "\r");
+                            if (showProgress) Console.Write((step * nozzleCheckRuns + scanNum + 1).ToString() + "/" + wholePass.ToString() + "\r");
                             if (job.orgFileImageSize.Height > 0)
-                                StatusReport(ReportStatus.Progress, (step / 2 * nozzleCheckRuns + colorNum) * 99 / wholePass + 1);
+                                StatusReport(ReportStatus.Progress, (step / 2 * nozzleCheckRuns + scanNum) * 99 / wholePass + 1);
                             else
                                 StatusReport(ReportStatus.Progress, -1);
                             if (cancelTransform)
@@ -1167,16 +1167,16 @@ namespace WPS_DLL
 
                             {
                                 var planeData = new List<List<byte[]>>();
-                                for (int scanNum = 0; scanNum < job.inColorMode; scanNum++)
+                                for (int colorNum = 0; colorNum < job.inColorMode; colorNum++)
                                 {
                                     // Scan 0 of each pair sends the base pattern only to the first
                                     // plane of its group of four; all other planes get blank data.
-                                    if (colorNum == 0)
+                                    if (scanNum == 0)
                                     {
-                                        // scanNum % 4 == 0 picks the first plane of a group, and
+                                        // colorNum % 4 == 0 picks the first plane of a group, and
                                         // the division check limits it to the group that holds
                                         // step.
-                                        if ((scanNum % 4 == 0) && ((scanNum / 4) == (step / 4)))
+                                        if ((colorNum % 4 == 0) && ((colorNum / 4) == (step / 4)))
                                             planeData.Add(basePatternData);
                                         else
                                             planeData.Add(blankData);
@@ -1186,14 +1186,14 @@ namespace WPS_DLL
                                         // The plane equal to step gets the first image, with the
                                         // number labels added on scan 1. The plane after it gets
                                         // the second image.
-                                        if (scanNum == step)
-                                            planeData.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
-                                        else if ((step / 4 == scanNum / 4) && (((step + 1) % 4) == 0) && (((scanNum + 1) % 4) == 2))
-                                            planeData.Add((colorNum == 1) ? firstPlaneNumberedData : firstPlaneData);
-                                        else if (scanNum - 1 == step)
-                                            planeData.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
-                                        else if ((step / 4 == scanNum / 4) && (((step + 1 + 1) % 4) == 0) && ((scanNum + 1) % 4 == 2))
-                                            planeData.Add((colorNum == 1) ? secondPlaneNumberedData : secondPlaneData);
+                                        if (colorNum == step)
+                                            planeData.Add((scanNum == 1) ? firstPlaneNumberedData : firstPlaneData);
+                                        else if ((step / 4 == colorNum / 4) && (((step + 1) % 4) == 0) && (((colorNum + 1) % 4) == 2))
+                                            planeData.Add((scanNum == 1) ? firstPlaneNumberedData : firstPlaneData);
+                                        else if (colorNum - 1 == step)
+                                            planeData.Add((scanNum == 1) ? secondPlaneNumberedData : secondPlaneData);
+                                        else if ((step / 4 == colorNum / 4) && (((step + 1 + 1) % 4) == 0) && ((colorNum + 1) % 4 == 2))
+                                            planeData.Add((scanNum == 1) ? secondPlaneNumberedData : secondPlaneData);
                                         else
                                             planeData.Add(blankData);
                                     }
@@ -1201,15 +1201,15 @@ namespace WPS_DLL
                                 // The pass number counts scans within the current pair of planes
                                 // plus step * 11 / 2. For example, step 2, scan 3 gives 3 + 11 =
                                 // 14.
-                                writePassHeader(fileWriter, colorNum + step * nozzleCheckRuns / 2, 0, paperFeed);
-                                writePassHeader(prnWriter, colorNum + step * nozzleCheckRuns / 2, 0, paperFeed + headFeedQuant * onePassAddFlag);
+                                writePassHeader(fileWriter, scanNum + step * nozzleCheckRuns / 2, 0, paperFeed);
+                                writePassHeader(prnWriter, scanNum + step * nozzleCheckRuns / 2, 0, paperFeed + headFeedQuant * onePassAddFlag);
                                 writePlaneData(fileWriter, planeData);
                                 writePlaneData(prnWriter, planeData);
                             }
 
                             // The last scan of a pair leaves room for the comment area before the
                             // next pair starts.
-                            if (colorNum == nozzleCheckRuns - 1)
+                            if (scanNum == nozzleCheckRuns - 1)
                             {
                                 paperFeed = (NozzleCheckPattern.commentSpace.Height + onePassAddFeed) * (moeResolution / nozzleResolution);
                                 outBandEnd += NozzleCheckPattern.commentSpace.Height;
@@ -1225,7 +1225,7 @@ namespace WPS_DLL
                                     passNum += cond.headPfOffset[0];
                                 }
                             }
-                            else if (colorNum == 0)
+                            else if (scanNum == 0)
                             {
                                 // After the base scan, the paper moves one full head height.
                                 paperFeed = (cond.totalNozzle + onePassAddFeed) * (moeResolution / nozzleResolution);
