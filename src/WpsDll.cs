@@ -910,8 +910,8 @@ namespace WPS_DLL
 
                     int paperFeed = headFeedQuant;
 
-                    int passNum = cond.totalNozzle;
-                    int offsetCR = 0;
+                    int coveredLines = cond.totalNozzle;
+                    int fedLines = 0;
                     // Integer division. With the default step of 100, cycle is 9.
                     int cycle = nozzleCheckStep / 11;
 
@@ -967,44 +967,44 @@ namespace WPS_DLL
                         {
                             paperFeed = (MonospacedBitmapFont_9.GetDrawArea(1, cycle).Height + onePassAddFeed) * (moeResolution / nozzleResolution);
                             outBandEnd += MonospacedBitmapFont_9.GetDrawArea(1, cycle).Height;
-                            offsetCR += MonospacedBitmapFont_9.GetDrawArea(1, cycle).Height;
-                            passNum += MonospacedBitmapFont_9.GetDrawArea(1, cycle).Height;
+                            fedLines += MonospacedBitmapFont_9.GetDrawArea(1, cycle).Height;
+                            coveredLines += MonospacedBitmapFont_9.GetDrawArea(1, cycle).Height;
                         }
                         else if ((scanNum % (nozzleCheckStep / nozzleCheckInterval) == 0) && (cond.headPfOffset.Length != 0))
                         {
                             paperFeed = (cond.headPfOffset[0] + onePassAddFeed) * (moeResolution / nozzleResolution);
                             outBandEnd += cond.headPfOffset[0];
-                            offsetCR += cond.headPfOffset[0];
-                            passNum += cond.headPfOffset[0];
+                            fedLines += cond.headPfOffset[0];
+                            coveredLines += cond.headPfOffset[0];
                         }
                         else
                         {
                             paperFeed = (nozzleCheckInterval + onePassAddFeed) * (moeResolution / nozzleResolution);
                             outBandEnd += nozzleCheckInterval;
-                            offsetCR += nozzleCheckInterval;
-                            passNum += nozzleCheckInterval;
+                            fedLines += nozzleCheckInterval;
+                            coveredLines += nozzleCheckInterval;
                         }
                     }
 
                     // outBandEnd is reset to the final position plus one, and the trailing blank
                     // loop feeds until that line clears blankBand.
-                    outBandEnd = passNum + 1;
-                    int revFeed = 0;
+                    outBandEnd = coveredLines + 1;
+                    int backFeed = 0;
                     int trailingPass = 0;
-                    offsetCR = 0;
+                    fedLines = 0;
 
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + wholePass + "Line)\r");
 
 
                     int progress = 0;
-                    while (offsetCR < (outBandEnd + blankBand))
+                    while (fedLines < (outBandEnd + blankBand))
                     {
                         if (showProgress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
                         if (cancelTransform) throw new TaskCanceledException();
 
                         // Accumulates the reverse of every trailing feed, and this is sent as the
                         // final back feed.
-                        revFeed -= paperFeed;
+                        backFeed -= paperFeed;
                         var planeData = new List<List<byte[]>>();
 
                         // With two-mount heads, twice as many blank planes are sent.
@@ -1019,11 +1019,11 @@ namespace WPS_DLL
                         // Trailing blank passes advance a third of a head per pass. For example,
                         // 320 nozzles give 106 lines per pass.
                         paperFeed = (cond.totalNozzle / 3) * (moeResolution / nozzleResolution);
-                        offsetCR += (cond.totalNozzle / 3);
-                        passNum += (cond.totalNozzle / 3);
+                        fedLines += (cond.totalNozzle / 3);
+                        coveredLines += (cond.totalNozzle / 3);
                     }
-                    writeFinalize(fileWriter, paperFeed, revFeed);
-                    writeFinalize(prnWriter, paperFeed, revFeed);
+                    writeFinalize(fileWriter, paperFeed, backFeed);
+                    writeFinalize(prnWriter, paperFeed, backFeed);
 
                     outLog(LogLevel.Trace, "TotalSend Pass : " + (wholePass + trailingPass) + "\r");
                     sw.Stop();
@@ -1129,8 +1129,8 @@ namespace WPS_DLL
 
                     int paperFeed = headFeedQuant;
 
-                    int passNum = cond.totalNozzle;
-                    int offsetCR = 0;
+                    int coveredLines = cond.totalNozzle;
+                    int fedLines = 0;
 
                     StatusReport(ReportStatus.Spool, 0);
                     Bitmap basePattern = NozzleCheckPattern.MakeImage(cond.totalNozzle, 2, 0, nozzleCheckStep, nozzleCheckWidth);
@@ -1213,16 +1213,16 @@ namespace WPS_DLL
                             {
                                 paperFeed = (NozzleCheckPattern.commentSpace.Height + onePassAddFeed) * (moeResolution / nozzleResolution);
                                 outBandEnd += NozzleCheckPattern.commentSpace.Height;
-                                offsetCR += NozzleCheckPattern.commentSpace.Height;
-                                passNum += NozzleCheckPattern.commentSpace.Height;
+                                fedLines += NozzleCheckPattern.commentSpace.Height;
+                                coveredLines += NozzleCheckPattern.commentSpace.Height;
                                 // The head offset is added once, after the second pair (step 2),
                                 // if the condition defines offsets.
                                 if ((cond.headPfOffset.Length != 0) && (step == 2))
                                 {
                                     paperFeed += cond.headPfOffset[0] * (moeResolution / nozzleResolution);
                                     outBandEnd += cond.headPfOffset[0];
-                                    offsetCR += cond.headPfOffset[0];
-                                    passNum += cond.headPfOffset[0];
+                                    fedLines += cond.headPfOffset[0];
+                                    coveredLines += cond.headPfOffset[0];
                                 }
                             }
                             else if (scanNum == 0)
@@ -1230,21 +1230,21 @@ namespace WPS_DLL
                                 // After the base scan, the paper moves one full head height.
                                 paperFeed = (cond.totalNozzle + onePassAddFeed) * (moeResolution / nozzleResolution);
                                 outBandEnd += cond.totalNozzle;
-                                offsetCR += cond.totalNozzle;
-                                passNum += cond.totalNozzle;
+                                fedLines += cond.totalNozzle;
+                                coveredLines += cond.totalNozzle;
                             }
                             else
                             {
                                 paperFeed = (nozzleCheckInterval + onePassAddFeed) * (moeResolution / nozzleResolution);
                                 outBandEnd += nozzleCheckInterval;
-                                offsetCR += nozzleCheckInterval;
-                                passNum += nozzleCheckInterval;
+                                fedLines += nozzleCheckInterval;
+                                coveredLines += nozzleCheckInterval;
                             }
 
                         }
 
-                    outBandEnd = passNum + 1;
-                    int revFeed = 0;
+                    outBandEnd = coveredLines + 1;
+                    int backFeed = 0;
                     int trailingPass = 0;
 
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + wholePass + "Line)\r");
@@ -1253,12 +1253,12 @@ namespace WPS_DLL
                     int progress = 0;
                     // Blank trailing passes run only when blankBand is positive, unlike the full
                     // nozzle-check routine.
-                    while (blankBand > 0 && offsetCR < (outBandEnd + blankBand))
+                    while (blankBand > 0 && fedLines < (outBandEnd + blankBand))
                     {
                         if (showProgress) Console.Write((progress + wholePass + 1).ToString() + "/" + wholePass.ToString() + "\r");
                         if (cancelTransform) throw new TaskCanceledException();
 
-                        revFeed -= paperFeed;
+                        backFeed -= paperFeed;
                         var planeData = new List<List<byte[]>>();
 
                         for (int colorNum = 0; colorNum < job.inColorMode; colorNum++)
@@ -1270,11 +1270,11 @@ namespace WPS_DLL
                         writePlaneData(fileWriter, planeData);
                         writePlaneData(prnWriter, planeData);
                         paperFeed = (cond.totalNozzle / 3) * (moeResolution / nozzleResolution);
-                        offsetCR += (cond.totalNozzle / 3);
-                        passNum += (cond.totalNozzle / 3);
+                        fedLines += (cond.totalNozzle / 3);
+                        coveredLines += (cond.totalNozzle / 3);
                     }
-                    writeFinalize(fileWriter, paperFeed, revFeed);
-                    writeFinalize(prnWriter, paperFeed, revFeed);
+                    writeFinalize(fileWriter, paperFeed, backFeed);
+                    writeFinalize(prnWriter, paperFeed, backFeed);
 
                     outLog(LogLevel.Trace, "TotalSend Pass : " + (wholePass + trailingPass) + "\r");
                     sw.Stop();
