@@ -68,10 +68,10 @@ namespace WPS_DLL
                 
                 // Rent may return more than the requested number of bytes, so the spans can be
                 // longer than bandByteWidth; Fill clears the whole buffer.
-                var sharedPool=pool.Rent((int)bandByteWidth);
-                sharedPool.Memory.Span.Fill(0);
+                var buffer=pool.Rent((int)bandByteWidth);
+                buffer.Memory.Span.Fill(0);
 
-                bandData.Add(sharedPool);
+                bandData.Add(buffer);
             }
 
         } 
@@ -390,15 +390,15 @@ namespace WPS_DLL
                 Dictionary<int, List<int>> ngNozzlesByChannel = new Dictionary<int, List<int>>();
                 foreach (string ngItem in ngItems)
                 {
-                    string[] uns = ngItem.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] fields = ngItem.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
                     int nozzle = -1;
-                    if (uns.Length > 1)
+                    if (fields.Length > 1)
                     {
-                        channel = int.Parse(uns[0]);
-                        nozzle = int.Parse(uns[1]);
+                        channel = int.Parse(fields[0]);
+                        nozzle = int.Parse(fields[1]);
                     }
                     else
-                        nozzle = int.Parse(uns[0]);
+                        nozzle = int.Parse(fields[0]);
                     if (channel > 0 && nozzle > 0)
                     {
                         if (!ngNozzlesByChannel.ContainsKey(channel))
@@ -408,8 +408,8 @@ namespace WPS_DLL
 
 
                 }
-                foreach (int cnl in ngNozzlesByChannel.Keys)
-                    b &= NozzleCompensation(phyHead, cnl, ngNozzlesByChannel[cnl].ToArray());
+                foreach (int ngChannel in ngNozzlesByChannel.Keys)
+                    b &= NozzleCompensation(phyHead, ngChannel, ngNozzlesByChannel[ngChannel].ToArray());
             }
             return b;
         }
@@ -461,31 +461,31 @@ namespace WPS_DLL
 			bool b = true;
             if (channel - 1 < 0)
                 return b;
-			Dictionary<int, List<int>> nozzleColorDic = new Dictionary<int, List<int>>();
+			Dictionary<int, List<int>> ngNozzlesByHead = new Dictionary<int, List<int>>();
 			foreach (int nozzleNumber in nozzleNumbers)
 			{
                 if (nozzleNumber > 0)
                 {
                     // Maps a physical nozzle number to a head position; physical numbering runs
                     // the opposite way from position.
-                    int startNozzle = phyHead.location[channel - 1] - (nozzleNumber - phyHead.numberOfNozzle[channel - 1]) * phyHead.nozzleStep[channel - 1];
+                    int ngPosition = phyHead.location[channel - 1] - (nozzleNumber - phyHead.numberOfNozzle[channel - 1]) * phyHead.nozzleStep[channel - 1];
                     for (int i = 0; i < virtualHeads.Count; i++)
                     {
                         VirtualHead head = virtualHeads[i];
 
-                        if (head.outChannel == channel && head.Location <= startNozzle && head.startNozzle >= startNozzle)
+                        if (head.outChannel == channel && head.Location <= ngPosition && head.startNozzle >= ngPosition)
                         {
                             // A bad nozzle on a head with no overlap nozzles cannot be
                             // compensated, so the whole call fails before any mask changes.
                             if (head.overlapNzl == 0)
                                 b = false;
-                            if ((startNozzle - head.Location) % head.nozzleStep == 0)
+                            if ((ngPosition - head.Location) % head.nozzleStep == 0)
                             {
                                 // Converts the position back to that head's 1-based nozzle number.
-                                int realNum = -((startNozzle - head.Location) / head.nozzleStep) + head.numNozzle;
-                                if (!nozzleColorDic.ContainsKey(i))
-                                    nozzleColorDic[i] = new List<int>();
-                                nozzleColorDic[i].Add(realNum);
+                                int realNum = -((ngPosition - head.Location) / head.nozzleStep) + head.numNozzle;
+                                if (!ngNozzlesByHead.ContainsKey(i))
+                                    ngNozzlesByHead[i] = new List<int>();
+                                ngNozzlesByHead[i].Add(realNum);
                             }
                         }
                     }
@@ -493,23 +493,23 @@ namespace WPS_DLL
 			}
 			if (!b)
 				return b;
-            var maskedDic = new Dictionary<int, Dictionary<int, List<int>>>();
+            var correctionsByHead = new Dictionary<int, Dictionary<int, List<int>>>();
 			for (int i = 0; i < virtualHeads.Count; i++)
 			{
-				if (nozzleColorDic.ContainsKey(i))
+				if (ngNozzlesByHead.ContainsKey(i))
 				{
-					Dictionary<int, List<int>> dic = virtualHeads[i].MakeNozzleCorrection(nozzleColorDic[i]);
+					Dictionary<int, List<int>> dic = virtualHeads[i].MakeNozzleCorrection(ngNozzlesByHead[i]);
                     foreach (var j in dic)
                     {
-                        if (!maskedDic.ContainsKey(i))
-                            maskedDic.Add(i, new Dictionary<int, List<int>>());
-                        maskedDic[i].Add(j.Key, j.Value);
+                        if (!correctionsByHead.ContainsKey(i))
+                            correctionsByHead.Add(i, new Dictionary<int, List<int>>());
+                        correctionsByHead[i].Add(j.Key, j.Value);
                     }
 				}
 			}
 
 
-            foreach (int i in maskedDic.Keys) //head block index
+            foreach (int i in correctionsByHead.Keys) //head block index
             {
                 VirtualHead vHead = virtualHeads[i];
                 for (int j = 0; j < vHead.effectIndexTable.Count; j++)
@@ -530,7 +530,7 @@ namespace WPS_DLL
 					if (this.printEffects.ContainsKey(newKey))
 						if (this.printEffects[newKey] != null)
 							this.printEffects.Remove(newKey);
-					foreach (var k in maskedDic[i])
+					foreach (var k in correctionsByHead[i])
                     {
                         if (k.Value.Count > 0)
                             effect.correctNozzle(k.Key, k.Value, this.bitPerPixel);
