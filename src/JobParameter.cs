@@ -522,8 +522,8 @@ namespace WPS_DLL
             // bits, which becomes 4 words, 256 bits, 32 bytes.
             get
             {
-                int bandBitWidth = orgFileImageSize.Width;
-                int? bandQWord = (bandBitWidth * bitPerPix + 63) / 64;
+                int bandPixelWidth = orgFileImageSize.Width;
+                int? bandQWord = (bandPixelWidth * bitPerPix + 63) / 64;
                 return (ulong)((bandQWord) * 64) / 8;
             }
         }

@@ -247,11 +247,11 @@ namespace WPS_DLL
             // Usable nozzles exclude the NG nozzles at both ends, e.g. 320 total minus 8 bottom
             // minus 8 top gives 304.
             int nozzle = passDivCond.totalNozzle - passDivCond.ngNozzleBottom - passDivCond.ngNozzleTop;
-            int cross = 1;
+            int nozzleStep = 1;
             int overlap = passDivCond.overLap;
             int bNozzle = passDivCond.ngNozzleBottom;
             int offset = 0;
-            virtualHeadInfo.items = string.Format("{0},{1},{2},{3},{4}", nozzle, cross, overlap, bNozzle, offset);
+            virtualHeadInfo.items = string.Format("{0},{1},{2},{3},{4}", nozzle, nozzleStep, overlap, bNozzle, offset);
             // All four heads in the first group share one items string and differ only in their
             // effect index list; the heads above index 4 get the first head CR offset.
             for (int physNo = 0; physNo < 4; physNo++)
@@ -263,7 +263,7 @@ namespace WPS_DLL
             {
                 bNozzle = passDivCond.ngNozzleBottom;
                 offset = passDivCond.headCrOffset[0];
-                virtualHeadInfo.items = string.Format("{0},{1},{2},{3},{4}", nozzle, cross, overlap, bNozzle, offset);
+                virtualHeadInfo.items = string.Format("{0},{1},{2},{3},{4}", nozzle, nozzleStep, overlap, bNozzle, offset);
                 for (int physNo = 4; physNo < numVirtualHead; physNo++)
                 {
                     virtualHeadInfo.xmlEffectIndexTable = String.Join(",", passDivCond.effectIndexTable2[physNo]);

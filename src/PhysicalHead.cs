@@ -333,9 +333,9 @@ namespace WPS_DLL
             {
                 // Each effect entry is a name followed by its settings; a duplicate name throws on
                 // Add.
-                string[] index = val.Split(',');
-                string name = index[0];
-                EffectInfo info = new EffectInfo( String.Join(",", index.Skip(1)));
+                string[] fields = val.Split(',');
+                string name = fields[0];
+                EffectInfo info = new EffectInfo( String.Join(",", fields.Skip(1)));
                 effectDataTable.Add(name, info);
                
             }

@@ -404,11 +404,11 @@ namespace WPS_DLL
                     // The byte count is the text between "\x1b*b" and the final V. For example,
                     // "\x1b*b128V" gives 128.
                     int byteSize = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
-                    byte[] newData1 = br.ReadBytes(byteSize);
+                    byte[] rowData = br.ReadBytes(byteSize);
                     Array.Clear(newData, 0, newData.Length);
                     // Rows longer than the output band are cut, and shorter ones are padded to the
                     // band width, so every forwarded row has exactly pathBandBit / 8 bytes.
-                    Array.Copy(newData1, newData, Math.Min(byteSize, newData.Length));
+                    Array.Copy(rowData, newData, Math.Min(byteSize, newData.Length));
                     wcmd = String.Format("\x1b*b{0}V", newData.Length);
                     outWriter.AddData(Encoding.ASCII.GetBytes(wcmd));
                     // A copy is queued because newData is reused for the next row.
@@ -1360,8 +1360,8 @@ namespace WPS_DLL
                         continue;
                     }
                     int byteSize = int.Parse(wcmd.Substring(3, wcmd.Length - 4));
-                    byte[] newData1 = br.ReadBytes(byteSize);
-                    Array.Copy(newData1, newData, Math.Min(byteSize, (int)parameter.BandByteWidth));
+                    byte[] rowData = br.ReadBytes(byteSize);
+                    Array.Copy(rowData, newData, Math.Min(byteSize, (int)parameter.BandByteWidth));
                     wcmd = String.Format("\x1b*b{0}V", parameter.BandByteWidth);
                     outWriter.Write(Encoding.ASCII.GetBytes(wcmd));
                     outWriter.Write(newData);
@@ -1916,32 +1916,32 @@ namespace WPS_DLL
                 // offset (10,-5) and layer 2 offset (0,3).
                 string[] strs = arguments["--layerOffset"].Split(new string[] { ")" }, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (string st in strs)
+                foreach (string entry in strs)
                 {
 
-                    string[] str = st.Split(new char[] { '(', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] fields = entry.Split(new char[] { '(', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     int layer = 0;
                     int offsetX = 0;
                     int offsetY = 0;
-                    if (str.Length == 3)
+                    if (fields.Length == 3)
                     {
-                        if (int.TryParse(str[0], out layer) &&
-                            int.TryParse(str[1], out offsetX) &&
-                            int.TryParse(str[2], out offsetY))
+                        if (int.TryParse(fields[0], out layer) &&
+                            int.TryParse(fields[1], out offsetX) &&
+                            int.TryParse(fields[2], out offsetY))
                         {
                             layerOffsetSucceeded &= headBlock.SetLayerOffset(layer, new Point(offsetX, offsetY));
                         }
                         else
                         {
-                            outLog(LogLevel.Critical, "Invalid layer Offset.[" + st + "]");
+                            outLog(LogLevel.Critical, "Invalid layer Offset.[" + entry + "]");
                             exitCode = WpsErrorCode.WPS_ERROR_OPTION;
                             break;
                         }
                     }
                     else
                     {
-                        outLog(LogLevel.Critical, "Invalid layer Offset.[" + st + "]");
+                        outLog(LogLevel.Critical, "Invalid layer Offset.[" + entry + "]");
                         exitCode = WpsErrorCode.WPS_ERROR_OPTION;
                         break;
                     }
@@ -1961,10 +1961,10 @@ namespace WPS_DLL
             {
                 // The first field controls the start-edge setting and the second the end-edge
                 // setting. An empty field or "0" leaves that edge unchanged.
-                string[] pos = arguments["--edgeProcess"].Split(new string[] { "," }, StringSplitOptions.None);
-                if (pos.Length > 0)
+                string[] edges = arguments["--edgeProcess"].Split(new string[] { "," }, StringSplitOptions.None);
+                if (edges.Length > 0)
                 {
-                    if (pos[0] != "" && pos[0] != "0")
+                    if (edges[0] != "" && edges[0] != "0")
                     {
                         int minPos = int.MaxValue;
                         VirtualHead head = null;
@@ -1978,11 +1978,11 @@ namespace WPS_DLL
                         }
                         if (head != null)
                         {
-                            int pos2 = (head.Location + head.numNozzle - 1) * (headBlock.passCond.passPf) - 1;
-                            physicalHead.SetHeadPosition(pos2);
+                            int headLine = (head.Location + head.numNozzle - 1) * (headBlock.passCond.passPf) - 1;
+                            physicalHead.SetHeadPosition(headLine);
                         }
                     }
-                    if (pos.Length > 1 && pos[1] != "" && pos[1] != "0")
+                    if (edges.Length > 1 && edges[1] != "" && edges[1] != "0")
                     {
                         // The end edge uses the largest virtual-head location.
                         int maxPos = 0;
@@ -2749,16 +2749,16 @@ namespace WPS_DLL
                     return WpsErrorCode.WPS_ERROR_NOPQ;
                 }
 
-                int basePln = -1;
+                int basePlanes = -1;
                 // The first plane count in the list that can hold the job's color mode is used. If
                 // none fits, the condition is rejected as an unsupported color mode.
                 foreach (int i in passRearrangementCondition.inNumPlanes)
                     if (parameter.inColorMode <= i)
                     {
-                        basePln = Math.Max(basePln, i);
+                        basePlanes = Math.Max(basePlanes, i);
                         break;
                     }
-                if (basePln <= 0)
+                if (basePlanes <= 0)
                 {
                     outLog(LogLevel.Trace, string.Format(
                             "{0}:pass div cond creation failed. Not support color mode {1}",
@@ -2769,7 +2769,7 @@ namespace WPS_DLL
                 }
                 else
                 {
-                    passRearrangementCondition.inNumPlane = basePln;
+                    passRearrangementCondition.inNumPlane = basePlanes;
                 }
             }
             catch
@@ -2822,40 +2822,40 @@ namespace WPS_DLL
             WpsErrorCode exitCode = WpsErrorCode.WPS_ERROR_NONE;
 
             // Chaeck printerName
-            string printer = PickPmCommand(pmAns, "CM8");
+            string command = PickPmCommand(pmAns, "CM8");
             // The answer must contain the CM8 selection and an HS entry of exactly two numbers, or
             // the printer is rejected.
-            if (printer == "")
+            if (command == "")
                 return WpsErrorCode.WPS_ERROR_PRINTER;
-            printer = PickPmCommand(pmAns, "HS");
-            if (printer == "")
+            command = PickPmCommand(pmAns, "HS");
+            if (command == "")
                 return WpsErrorCode.WPS_ERROR_PRINTER;
-            string[] nzls = printer.Replace(";", "").Replace("HS", "").Split(new char[] { ',' });
+            string[] nzls = command.Replace(";", "").Replace("HS", "").Split(new char[] { ',' });
             if (nzls.Length == 2)
             {
                 int asNozzles = int.Parse(nzls[0]);
-                int resol = int.Parse(nzls[1]);
+                int resolution = int.Parse(nzls[1]);
                 // The answer's nozzle count must equal the first channel's nozzle count, either
                 // with or without the nozzle step applied.
                 if ((phyHead.numberOfNozzle[0] * phyHead.nozzleStep[0] != asNozzles) && (phyHead.numberOfNozzle[0] != asNozzles))
                     return WpsErrorCode.WPS_ERROR_PRINTER;
                 // The resolution multiplier is set only when the head resolution is an exact
                 // multiple of the answered one; otherwise it keeps its previous value.
-                if ((phyHead.resolution % resol) == 0)
-                    phyHead.resolutionMultiply = phyHead.resolution / resol;
+                if ((phyHead.resolution % resolution) == 0)
+                    phyHead.resolutionMultiply = phyHead.resolution / resolution;
             }
             else
                 return WpsErrorCode.WPS_ERROR_PRINTER;
 
             // printWidth is cleared first, so a rejected answer leaves it at 0.
             head.printWidth = 0;
-            printer = PickPmCommand(pmAns, "PG");
-            if (printer == "")
+            command = PickPmCommand(pmAns, "PG");
+            if (command == "")
                 return WpsErrorCode.WPS_ERROR_PRINTER;
-            printer = printer.Replace(";", "");
-            printer = printer.Replace("PG", "");
+            command = command.Replace(";", "");
+            command = command.Replace("PG", "");
             ulong printWidth;
-            if (ulong.TryParse(printer, out printWidth))
+            if (ulong.TryParse(command, out printWidth))
             {
                 head.printWidth = printWidth;
             }
