@@ -2752,8 +2752,8 @@ namespace WPS_DLL
                 int basePlanes = -1;
                 // The first plane count in the list that can hold the job's color mode is used. If
                 // none fits, the condition is rejected as an unsupported color mode.
-                foreach (int i in passRearrangementCondition.inNumPlanes)
-                    if (parameter.inColorMode <= i)
+                foreach (int i in passCond.inNumPlanes)
+                    if (job.inColorMode <= i)
                     {
                         basePlanes = Math.Max(basePlanes, i);
                         break;
@@ -2762,14 +2762,14 @@ namespace WPS_DLL
                 {
                     outLog(LogLevel.Trace, string.Format(
                             "{0}:pass div cond creation failed. Not support color mode {1}",
-                            MethodBase.GetCurrentMethod().Name, parameter.inColorMode)
+                            MethodBase.GetCurrentMethod().Name, job.inColorMode)
                             );
                     return WpsErrorCode.WPS_ERROR_CONFIGFILE;
 
                 }
                 else
                 {
-                    passRearrangementCondition.inNumPlane = basePlanes;
+                    passCond.inNumPlane = basePlanes;
                 }
             }
             catch
@@ -2787,9 +2787,9 @@ namespace WPS_DLL
             pmcommand = ReplaceAddCommandTop(pmcommand, "", "*WL");
             // Remove EF Commands are gl_n
             pmcommand = ReplaceAddCommandTop(pmcommand, "", "*EF");
-            pmcommand = ReplaceAddCommandTop(pmcommand, "*IP" + cond.passCr.ToString() + "," + parameter.dotSize.ToString() + ";", "*IP");
+            pmcommand = ReplaceAddCommandTop(pmcommand, "*IP" + cond.passCr.ToString() + "," + job.dotSize.ToString() + ";", "*IP");
             // With four print counts, *PC is removed from the header sent to the printer.
-            if ((parameter.printCount.Count == 4))
+            if ((job.printCount.Count == 4))
                 pmcommand = ReplaceAddCommandTop(pmcommand, "", "*PC");
             // The total pass count is inserted only when it is not negative.
             if (wholePass >= 0)
@@ -2800,7 +2800,7 @@ namespace WPS_DLL
             pmcommand = AddCommandEnd(pmcommand, cond.footerCommand);
             // The source size in bits and lines is appended before *FF, so the job's commands must
             // already contain *FF.
-            pmcommand = AddCommandEnd(pmcommand, "*SD" + (parameter.orgFileImageSize.Width * parameter.bitPerPix).ToString() + "," + parameter.orgFileImageSize.Height.ToString() + ";");
+            pmcommand = AddCommandEnd(pmcommand, "*SD" + (job.orgFileImageSize.Width * job.bitPerPix).ToString() + "," + job.orgFileImageSize.Height.ToString() + ";");
 
             return pmcommand;
         }
